@@ -1,0 +1,9 @@
+using System;
+
+namespace GalsaNia.Client.Core
+{
+	public class StartupCompleteEventArgs : EventArgs
+	{
+		public int ManagedProductsCount { get; set; }
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace GalsaNia.Client.ServerCallbackService
+{
+  public class ServerRequestReceivedEventArgs : EventArgs
+  {
+    public string ServerAddress { get; set; }
+  }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace GalsaNia.Shared
+{
+    public class ClientsCollectionEventArgs : EventArgs
+    {
+        public string[] MachineNames { get; set; }
+    }
+}

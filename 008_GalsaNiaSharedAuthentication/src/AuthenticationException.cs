@@ -1,0 +1,13 @@
+using System;
+
+namespace GalsaNia.Shared.Authentication
+{
+    public class AuthenticationException : Exception
+    {
+        public AuthenticationException()
+        {}
+
+        public AuthenticationException(Exception ex)
+        { }
+    }
+}

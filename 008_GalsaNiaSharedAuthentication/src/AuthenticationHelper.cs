@@ -1,0 +1,66 @@
+using System;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+
+namespace GalsaNia.Shared.Authentication 
+{
+    /// <summary>
+    /// Helper class to sign and authenticate or verify assemblies and code download when require.
+    /// </summary>
+    public static class AuthenticationHelper
+    {
+        private const bool EnableAuthentication = true;
+
+        /// <summary>
+        /// Authenticates the signed assembly.
+        /// check if public token value of assembly in file directory and current executing
+        /// dll are same or not.
+        /// </summary>
+        /// <param name="path">Assembly file path</param>
+        public static bool AuthenticateSignedAssembly(string path)
+        {
+            bool result = false;
+
+            try
+            {
+                var assemblyName = AssemblyName.GetAssemblyName(path);
+                if (assemblyName != null)
+                {
+                    string InputFileToken = Convert.ToBase64String(assemblyName.GetPublicKeyToken());
+                    var thisAssemblyName = Assembly.GetExecutingAssembly().GetName();
+                    string thisFileToken = Convert.ToBase64String(thisAssemblyName.GetPublicKeyToken());
+
+                    if (InputFileToken != null && thisFileToken != null)
+                    {
+                        result = InputFileToken == thisFileToken;
+                    }
+                }
+             }
+             catch (BadImageFormatException)
+             {
+                    try
+                    {
+                        X509Certificate cert1 = X509Certificate.CreateFromSignedFile(path);
+                        if (!string.IsNullOrEmpty(cert1.Issuer))
+                        {
+                            var subject = cert1.Subject;
+                            if (subject != null && subject.Contains("Sage"))
+                            {
+                                result = true;
+                            }
+                        }
+                   }
+                   catch (Exception ex)
+                   {
+                        throw new AuthenticationException(ex);
+                   }
+             }
+             catch (Exception ex)
+             {
+                   throw new AuthenticationException(ex);
+             }
+
+            return result;
+        }
+    }
+}
