@@ -102,7 +102,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
 
                     var wrapper = (ManagedProductPluginWrapper.Wrapper)domain.CreateInstanceAndUnwrap(assemblyQualifiedName.ToString(), "GalsaNia.Shared.ManagedProductPluginWrapper.Wrapper");
                     var result = wrapper.LoadPlugin(pluginFile, out description);
-                    if (result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.PluginLoaded)
+                    if (result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.Success)
                     {
                         wrapper.SupportedVersion = product.ProductVersion;
                         succeeded = true;
@@ -167,7 +167,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
 
                     var wrapper = (ManagedProductPluginWrapper.Wrapper)domain.CreateInstanceAndUnwrap(assemblyQualifiedName.ToString(), "GalsaNia.Shared.ManagedProductPluginWrapper.Wrapper");
                     var result = wrapper.LoadPlugin(pluginFile, out description);
-                    if (result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.PluginLoaded)
+                    if (result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.Success)
                     {
                         description = wrapper.CloseProduct();
                         succeeded = !string.IsNullOrEmpty(description);
@@ -468,7 +468,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
                 // load plugin
                 string description;
                 var result = wrapper.LoadPlugin(file, out description);
-                if (result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.PluginLoaded)
+                if (result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.Success)
                 {
                     var pluginFile = new FileInfo(file);
                     mpi = wrapper.ProductInfo;
@@ -507,7 +507,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
                         }
                     }
                 }
-                else if (result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.LicenseNotEnabled || result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.FailedInitialization)
+                else if (result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.FailedAuthentication || result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.FailedActivation)
                 {
                     if (PluginStatus != null)
                     {

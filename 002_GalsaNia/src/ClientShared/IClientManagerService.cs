@@ -12,6 +12,7 @@ namespace GalsaNia.ClientShared
 		System.IAsyncResult BeginPing(string machineName, SimState state, System.AsyncCallback callback, object asyncState);
 		void EndPing(System.IAsyncResult result);
 
+		[OperationContract(IsOneWay = true)]
 		void Acknowledge(string machineName, SimState state);
 		[OperationContract(IsOneWay = true, AsyncPattern = true)]
 		System.IAsyncResult BeginAcknowledge(string machineName, SimState state, System.AsyncCallback callback, object asyncState);

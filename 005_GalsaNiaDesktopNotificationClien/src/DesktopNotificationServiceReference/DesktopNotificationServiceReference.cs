@@ -28,4 +28,28 @@ public interface IDesktopNotificationServiceCallback {
     [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://GalsaNia.2.0/IDesktopNotificationService/Notification")]
     void Notification(string eventName, string title, string message, string toolTipIconName);
 }
+
+[System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+public partial class DesktopNotificationServiceClient : System.ServiceModel.DuplexClientBase<GalsaNia.DesktopNotification.ClientLibrary.DesktopNotificationServiceReference.IDesktopNotificationService>, GalsaNia.DesktopNotification.ClientLibrary.DesktopNotificationServiceReference.IDesktopNotificationService {
+    
+    public DesktopNotificationServiceClient(System.ServiceModel.InstanceContext callbackInstance) : 
+            base(callbackInstance) {
+    }
+    
+    public void Ping() {
+        base.Channel.Ping();
+    }
+    
+    public void QueryEvents() {
+        base.Channel.QueryEvents();
+    }
+    
+    public void Subscribe(string[] eventNames) {
+        base.Channel.Subscribe(eventNames);
+    }
+    
+    public void Unsubscribe(string[] events) {
+        base.Channel.Unsubscribe(events);
+    }
+}
 }

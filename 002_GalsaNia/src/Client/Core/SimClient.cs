@@ -89,8 +89,8 @@ namespace GalsaNia.Client.Core
             Trace.WriteLine("SimClient created: " + Thread.CurrentThread.GetHashCode());
             this.creationContext = SynchronizationContext.Current;
             this.settings = new SettingsManager(SimAppDataFolder, SettingsFolder);
-            this.state = this.settings.GetBool(SimState.ReconfigureRequired.ToString()) ?
-                SimState.ReconfigureRequired : SimState.Starting;
+            this.state = this.settings.GetBool(SimState.Restarting.ToString()) ?
+                SimState.Restarting : SimState.Starting;
         }
 
         ~SimClient()
@@ -144,7 +144,7 @@ namespace GalsaNia.Client.Core
                 catch (Exception e)
                 {
                     string error = "SimClient.PluginFolder: failed to update plugin folder location in registry: " + e.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 return sageProgramFolder;
@@ -181,7 +181,7 @@ namespace GalsaNia.Client.Core
                 catch (Exception e)
                 {
                     var error = "SimClient.Start: failed to dispose existing startupTimer: " + e.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
             }
 
@@ -196,7 +196,7 @@ namespace GalsaNia.Client.Core
                 this.ServiceStopped(this, new EventArgs());
             }
 
-            this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.Stop: SimClient has been stopped.");
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.Stop: SimClient has been stopped.");
             this.disposingNow = true;
             this.Dispose(true);
         }
@@ -216,7 +216,7 @@ namespace GalsaNia.Client.Core
 
             if (!NetFrameworkVersionChecker.IsNet35Installed)
             {
-                this.SendStatusToHost(LoggingLevel.Error, "SimClient.StartupTimerCallback: SimClient cannot start - .NET3.5 is not installed.");
+                this.SendStatusToHost(LoggingLevel.Errors, "SimClient.StartupTimerCallback: SimClient cannot start - .NET3.5 is not installed.");
                 if (this.ServiceStopped != null && this.creationContext != null)
                 {
                     this.creationContext.Send((object e) => { this.ServiceStopped(this, new EventArgs()); }, null);
@@ -231,40 +231,40 @@ namespace GalsaNia.Client.Core
 
                 if (this.CreateNotificationService(out result))
                 {
-                    this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.StartupTimerCallback: NotificationService started.");
+                    this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.StartupTimerCallback: NotificationService started.");
                 }
                 else
                 {
                     var error = "SimClient.StartupTimerCallback: NotificationService failed to start: " + result;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 if (this.CreateCheckUpgradeAvailableService(out result))
                 {
-                    this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.StartupTimerCallback: ClientRequestUpgradeCheckService started.");
+                    this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.StartupTimerCallback: ClientRequestUpgradeCheckService started.");
                 }
                 else
                 {
                     var error = "SimClient.StartupTimerCallback: CheckUpgradeAvailableService failed to start: " + result;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 if (this.CreatePluginManager())
                 {
-                    this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.StartupTimerCallback: PluginManager started.");
+                    this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.StartupTimerCallback: PluginManager started.");
                 }
                 else
                 {
-                    this.SendStatusToHost(LoggingLevel.Error, "SimClient.StartupTimerCallback: PluginManager failed to start.");
+                    this.SendStatusToHost(LoggingLevel.Errors, "SimClient.StartupTimerCallback: PluginManager failed to start.");
                 }
 
                 if (this.CreateServerCallbackService(out result))
                 {
-                    this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.StartupTimerCallback: ServerCallbackService started.");
+                    this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.StartupTimerCallback: ServerCallbackService started.");
                 }
                 else
                 {
-                    this.SendStatusToHost(LoggingLevel.Error, "SimClient.StartupTimerCallback: ServerCallbackService failed to start: " + result);
+                    this.SendStatusToHost(LoggingLevel.Errors, "SimClient.StartupTimerCallback: ServerCallbackService failed to start: " + result);
 
                     if (this.ServiceStopped != null && this.creationContext != null)
                     {
@@ -296,7 +296,7 @@ namespace GalsaNia.Client.Core
             }
             catch (Exception e)
             {
-                this.SendStatusToHost(LoggingLevel.Error, "SimClient.StartupTimerCallback - SimClient failed to start: " + e.Message);
+                this.SendStatusToHost(LoggingLevel.Errors, "SimClient.StartupTimerCallback - SimClient failed to start: " + e.Message);
                 this.Stop();
             }
             finally
@@ -392,14 +392,14 @@ namespace GalsaNia.Client.Core
                     {
                         port = Convert.ToString(8112);
                         string e = "SimClient.CreateServerCallbackService: no ServerCallbackPort from config file. Defaulting to: " + port;
-                        this.SendStatusToHost(LoggingLevel.Warning, e);
+                        this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, e);
                     }
                 }
                 catch (Exception)
                 {
                     port = Convert.ToString(8112);
                     string e = "SimClient.CreateServerCallbackService: no ServerCallbackPort from config file. Defaulting to: " + port;
-                    this.SendStatusToHost(LoggingLevel.Warning, e);
+                    this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, e);
                 }
 
                 // Note: no ports should be hardcoded in source except maybe this one so that there is a default in the event of config file corruption.
@@ -469,11 +469,11 @@ namespace GalsaNia.Client.Core
             {
                 var error = "SimClient.OnUpgradeRequiredReceived for "
                     + e.Product.ProductId + " - failed to initiate download. The upgrading product does not match a known product.";
-                this.SendStatusToHost(LoggingLevel.Error, error);
+                this.SendStatusToHost(LoggingLevel.Errors, error);
 
                 if (!string.IsNullOrEmpty(serverAddress))
                 {
-                    this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.InstallBlocked);
+                    this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.InstallAbortedInsufficientCredentials);
                 }
             }
 
@@ -494,22 +494,22 @@ namespace GalsaNia.Client.Core
             {
                 var message = "SimClient.OnUpgradeRequiredReceived - upgrade required for "
                     + e.Product.ProductId + ". Download started.";
-                this.SendStatusToHost(LoggingLevel.Verbose, message);
+                this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
                 this.currentDownloadJob = new DownloadJob(e.Product);
                 this.StartDownload(this.currentDownloadJob);
             }
             else
             {
-                this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.DownloadBlocked);
+                this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.UpgradeFailedUnknownProduct);
                 var error = "SimClient.OnUpgradeRequiredReceived for "
                     + e.Product.ProductId + " - failed to initiate download. The upgrading product does not match a known product.";
-                this.SendStatusToHost(LoggingLevel.Error, error);
+                this.SendStatusToHost(LoggingLevel.Errors, error);
             }
         }
 
         private void OnMessageReceived(object sender, StringEventArgs e)
         {
-            this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.OnMessageReceived - message received: " + e.Value);
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.OnMessageReceived - message received: " + e.Value);
 
             if (this.notificationService != null)
             {
@@ -522,7 +522,7 @@ namespace GalsaNia.Client.Core
             var message = "SimClient.OnNoUpgradeRequiredReceived - no upgrade required for: "
                 + e.ProductId + ", " + e.ServerSupportedVersion;
 
-            this.SendStatusToHost(LoggingLevel.Verbose, message);
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
 
             if (this.NoUpgradeRequired != null && this.creationContext != null)
             {
@@ -540,12 +540,12 @@ namespace GalsaNia.Client.Core
             if (!this.pluginManager.UpdateSupportedProductVersion(e.Product, out statusMessage))
             {
                 var message = "SimClient.OnUpgradePendingReceived() failed to update supported product info for: " + e.Product.ToShortString();
-                this.SendStatusToHost(LoggingLevel.Error, message);
+                this.SendStatusToHost(LoggingLevel.Errors, message);
                 return;
             }
 
             var info = "SimClient.OnUpgradePendingReceived - - supported version of " + e.Product.ProductId + " updated to " + e.Product.ProductVersion + ".";
-            this.SendStatusToHost(LoggingLevel.Verbose, info);
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, info);
         }
 
         private void OnRestartRequestReceived(object sender, EventArgs e)
@@ -555,7 +555,7 @@ namespace GalsaNia.Client.Core
 
         private void OnRefreshRequestReceived(object sender, ServerRequestReceivedEventArgs e)
         {
-            this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.OnRefreshRequestReceived - received.");
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.OnRefreshRequestReceived - received.");
             this.SendInventory(e.ServerAddress);
         }
 
@@ -588,14 +588,14 @@ namespace GalsaNia.Client.Core
         private void OnPingReceived(object sender, ServerRequestReceivedEventArgs e)
         {
             var message = "SimClient.OnPingReceived - received from: " + e.ServerAddress;
-            this.SendStatusToHost(LoggingLevel.Verbose, message);
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
             this.SendAcknowledge(e.ServerAddress);
         }
 
         private void OnAcknowledgeReceived(object sender, ServerRequestReceivedEventArgs e)
         {
             var message = "OnAcknowledgeReceived - received from: " + e.ServerAddress;
-            this.SendStatusToHost(LoggingLevel.Verbose, message);
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
         }
 
         private void OnMonitorReceived(object sender, MonitorEventArgs e)
@@ -609,7 +609,7 @@ namespace GalsaNia.Client.Core
                     foreach (var productId in e.ProductIds)
                     {
                         message = "SimClient.OnMonitorReceived - start monitoring: " + productId;
-                        this.SendStatusToHost(LoggingLevel.Verbose, message);
+                        this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
                         if (!this.monitoredProducts.ContainsKey(productId))
                         {
                             this.monitoredProducts.Add(productId, null);
@@ -630,7 +630,7 @@ namespace GalsaNia.Client.Core
                     foreach (var productId in e.ProductIds)
                     {
                         message = "SimClient.OnMonitorReceived - stop monitoring: " + productId;
-                        this.SendStatusToHost(LoggingLevel.Verbose, message);
+                        this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
 
                         if (this.monitoredProducts.ContainsKey(productId))
                         {
@@ -831,7 +831,7 @@ namespace GalsaNia.Client.Core
                     this.creationContext.Send((object s) => { this.NoUpgradeRequired(this, info); }, null);
                 }
 
-                this.SendStatusToHost(LoggingLevel.Warning, "SimClient.OnRefreshInventoryComplete: no plugins found.");
+                this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, "SimClient.OnRefreshInventoryComplete: no plugins found.");
             }
 
             var dict = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
@@ -866,18 +866,18 @@ namespace GalsaNia.Client.Core
                     }
 
                     this.SendStatusToHost(
-                        LoggingLevel.Verbose,
+                        LoggingLevel.VerboseTracing,
                         "SimClient.OnRefreshInventoryComplete: Plugin reports " + managedProduct.ProductId +
                         " is not installed.");
                 }
             }
 
-            if (this.state == SimState.ReconfigureRequired)
+            if (this.state == SimState.Restarting)
             {
-                this.settings.SetBool(SimState.ReconfigureRequired.ToString(), false);
+                this.settings.SetBool(SimState.Restarting.ToString(), false);
             }
 
-            this.state = SimState.AutomaticUpdates;
+            this.state = SimState.Running;
 
             lock (this.uninstalledProducts)
             {
@@ -891,7 +891,7 @@ namespace GalsaNia.Client.Core
                     if (this.pluginRetryTimer != null)
                     {
                         this.pluginRetryTimer.Change(this.pluginRetryInterval, this.pluginRetryInterval);
-                        this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.OnRefreshInventoryComplete: PluginRetryTimer started.");
+                        this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.OnRefreshInventoryComplete: PluginRetryTimer started.");
                     }
                 }
             }
@@ -900,7 +900,7 @@ namespace GalsaNia.Client.Core
         private void OnPluginStatus(object sender, PluginStatusEventArgs e)
         {
             Trace.WriteLine(e.ErrorDescription);
-            this.SendStatusToHost(LoggingLevel.Verbose, e.FileName + " - " + e.ErrorDescription);
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, e.FileName + " - " + e.ErrorDescription);
         }
 
         private bool SendPing(string ipAddress)
@@ -972,7 +972,7 @@ namespace GalsaNia.Client.Core
                 catch (Exception)
                 {
                     var error = "SimClient.SendPing: could not contact SimServer(" + ipAddress + ")";
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 this.proxy = null;
@@ -1015,7 +1015,7 @@ namespace GalsaNia.Client.Core
                 catch (Exception e)
                 {
                     var error = "SimClient.SendAcknowledge - Proxy failed to close: " + e.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 this.proxy = null;
@@ -1063,7 +1063,7 @@ namespace GalsaNia.Client.Core
                     catch (Exception e)
                     {
                         var error = "SimClient.SendDisconnecting - Proxy failed to close: " + e.Message;
-                        this.SendStatusToHost(LoggingLevel.Error, error);
+                        this.SendStatusToHost(LoggingLevel.Errors, error);
                     }
 
                     this.proxy = null;
@@ -1111,7 +1111,7 @@ namespace GalsaNia.Client.Core
                         sb.Append(pluginProductInfo.ProductId + "(not installed) ");
                     }
                 }
-                this.SendStatusToHost(LoggingLevel.Verbose, "Sending inventory: " + sb);
+                this.SendStatusToHost(LoggingLevel.VerboseTracing, "Sending inventory: " + sb);
             }
 
             try
@@ -1127,7 +1127,7 @@ namespace GalsaNia.Client.Core
             catch (Exception e)
             {
                 var error = "SimClient.SendInventory() failed: " + e.Message;
-                this.SendStatusToHost(LoggingLevel.Error, error);
+                this.SendStatusToHost(LoggingLevel.Errors, error);
                 this.DoDisconnectedFromServer(ipAddress);
             }
             finally
@@ -1142,7 +1142,7 @@ namespace GalsaNia.Client.Core
                 catch (Exception e)
                 {
                     var error = "SimClient.SendInventory - Proxy failed to close: " + e.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 this.proxy = null;
@@ -1171,7 +1171,7 @@ namespace GalsaNia.Client.Core
             catch (Exception e)
             {
                 var error = "SimClient.SendInventoryChanged() failed: " + e.Message;
-                this.SendStatusToHost(LoggingLevel.Error, error);
+                this.SendStatusToHost(LoggingLevel.Errors, error);
                 this.DoDisconnectedFromServer(ipAddress);
             }
             finally
@@ -1186,7 +1186,7 @@ namespace GalsaNia.Client.Core
                 catch (Exception e)
                 {
                     var error = "SimClient.SendInventoryChanged - Proxy failed to close: " + e.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 this.proxy = null;
@@ -1215,7 +1215,7 @@ namespace GalsaNia.Client.Core
             catch (Exception e)
             {
                 var error = "SimClient.SendProductStatusChanged() failed: " + e.Message;
-                this.SendStatusToHost(LoggingLevel.Error, error);
+                this.SendStatusToHost(LoggingLevel.Errors, error);
                 this.DoDisconnectedFromServer(ipAddress);
             }
             finally
@@ -1230,7 +1230,7 @@ namespace GalsaNia.Client.Core
                 catch (Exception e)
                 {
                     var error = "SimClient.SendProductStatusChanged - Proxy failed to close: " + e.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 this.proxy = null;
@@ -1267,7 +1267,7 @@ namespace GalsaNia.Client.Core
             catch (Exception e)
             {
                 var error = "SimClient.SendInstallStatus() failed: " + e.Message;
-                this.SendStatusToHost(LoggingLevel.Error, error);
+                this.SendStatusToHost(LoggingLevel.Errors, error);
                 this.DoDisconnectedFromServer(ipAddress);
             }
             finally
@@ -1282,7 +1282,7 @@ namespace GalsaNia.Client.Core
                 catch (Exception e)
                 {
                     var error = "SimClient.SendInstallStatus - Proxy failed to close: " + e.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 this.proxy = null;
@@ -1311,7 +1311,7 @@ namespace GalsaNia.Client.Core
             catch (Exception e)
             {
                 var error = "SimClient.SendLogEvent() failed: " + e.Message;
-                this.SendStatusToHost(LoggingLevel.Error, error);
+                this.SendStatusToHost(LoggingLevel.Errors, error);
                 this.DoDisconnectedFromServer(ipAddress);
             }
             finally
@@ -1326,7 +1326,7 @@ namespace GalsaNia.Client.Core
                 catch (Exception e)
                 {
                     var error = "SimClient.SendLogEvent - Proxy failed to close: " + e.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                 }
 
                 this.proxy = null;
@@ -1337,7 +1337,7 @@ namespace GalsaNia.Client.Core
         private void DoDisconnectedFromServer(string ipAddress)
         {
             var message = "SimClient.DoDisconnectedFromServer - disconnected from: " + ipAddress;
-            this.SendStatusToHost(LoggingLevel.Verbose, message);
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
 
             this.pingList.Add(ipAddress);
             this.DisposeMonitorTimer();
@@ -1353,7 +1353,7 @@ namespace GalsaNia.Client.Core
             catch (Exception e)
             {
                 var error = "SimClient.CreateRetryTimer() failed: " + e.Message;
-                this.SendStatusToHost(LoggingLevel.Verbose, error);
+                this.SendStatusToHost(LoggingLevel.VerboseTracing, error);
                 this.retryTimer = null;
             }
         }
@@ -1396,7 +1396,7 @@ namespace GalsaNia.Client.Core
             if (this.SendPing(address))
             {
                 var infoMessage = "SimClient.RetryTimerCallback - SendPing to server successful: " + address;
-                this.SendStatusToHost(LoggingLevel.Verbose, infoMessage);
+                this.SendStatusToHost(LoggingLevel.VerboseTracing, infoMessage);
 
                 lock (this.pingList)
                 {
@@ -1536,14 +1536,14 @@ namespace GalsaNia.Client.Core
         {
             try
             {
-                this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.RestartHostComputer - restarting.");
+                this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.RestartHostComputer - restarting.");
             }
             catch (Exception e)
             {
                 Trace.WriteLine("SimClient.RestartHostComputer SendStatusToHost failed: " + e.Message);
             }
 
-            this.settings.SetBool(SimState.ReconfigureRequired.ToString(), true);
+            this.settings.SetBool(SimState.Restarting.ToString(), true);
             Process.Start("shutdown", "/r");
         }
 
@@ -1572,7 +1572,7 @@ namespace GalsaNia.Client.Core
                 }
                 else
                 {
-                    this.SendStatusToHost(LoggingLevel.Warning, "SimClient.StartDownload() failed to initiate download. The ManagedProductPluginManager has no server address for the product.");
+                    this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, "SimClient.StartDownload() failed to initiate download. The ManagedProductPluginManager has no server address for the product.");
                 }
             }
         }
@@ -1581,7 +1581,7 @@ namespace GalsaNia.Client.Core
         {
             var message = "SimClient.OnDownloadProgress - downloading: " + args.Product.ToShortString()
                 + " download progress: " + args.ProgressPercentage;
-            this.SendStatusToHost(LoggingLevel.Verbose, message);
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
 
             var serverAddress = this.pluginManager.GetServerAddress(args.Product.ProductId);
             if (serverAddress != null)
@@ -1602,11 +1602,11 @@ namespace GalsaNia.Client.Core
                 {
                     var error = "SimClient.OnDownloadComplete - download error: " + args.Product.UpgradeId
                         + ", (retry started): " + args.Error.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
 
                     if (serverAddress != null)
                     {
-                        this.SendInstallStatus(serverAddress, args.Product.UpgradeId, ClientUpgradeState.DownloadRetrying,
+                        this.SendInstallStatus(serverAddress, args.Product.UpgradeId, ClientUpgradeState.DownloadErrorRetry,
                             this.currentDownloadJob.DownloadAttemptCount);
                     }
 
@@ -1617,11 +1617,11 @@ namespace GalsaNia.Client.Core
                 {
                     var error = "SimClient.OnDownloadComplete - download error: " + args.Product.UpgradeId
                         + ", (retry limit reached): " + args.Error.Message;
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
 
                     if (serverAddress != null)
                     {
-                        this.SendInstallStatus(serverAddress, args.Product.UpgradeId, ClientUpgradeState.DownloadError, this.currentDownloadJob.DownloadAttemptCount);
+                        this.SendInstallStatus(serverAddress, args.Product.UpgradeId, ClientUpgradeState.DownloadErrorRetryLimitReached, this.currentDownloadJob.DownloadAttemptCount);
                     }
 
                     this.currentDownloadJob = null;
@@ -1631,7 +1631,7 @@ namespace GalsaNia.Client.Core
             else
             {
                 var completeMessage = "SimClient.OnDownloadComplete - download completed successfully: " + args.Product.UpgradeId;
-                this.SendStatusToHost(LoggingLevel.Error, completeMessage);
+                this.SendStatusToHost(LoggingLevel.Errors, completeMessage);
                 this.currentDownloadJob = null;
 
                 if (serverAddress != null)
@@ -1647,9 +1647,9 @@ namespace GalsaNia.Client.Core
                 else
                 {
                     var message = "SimClient.OnDownloadComplete - download complete, but insufficient credentials to install: " + args.Product.ToShortString();
-                    this.SendStatusToHost(LoggingLevel.Error, message);
+                    this.SendStatusToHost(LoggingLevel.Errors, message);
 
-                    this.SendInstallStatus(serverAddress, args.Product.UpgradeId, ClientUpgradeState.InstallBlocked, 0);
+                    this.SendInstallStatus(serverAddress, args.Product.UpgradeId, ClientUpgradeState.InstallAbortedInsufficientCredentials, 0);
                 }
             }
 
@@ -1666,13 +1666,13 @@ namespace GalsaNia.Client.Core
                             nextDownloadJob = this.downloadQueue.Dequeue();
                             var message = "SimClient.OnDownloadComplete() - next download ready to begin: "
                                 + nextDownloadJob.Download.UpgradeId;
-                            this.SendStatusToHost(LoggingLevel.Verbose, message);
+                            this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
                         }
                     }
                     catch (Exception e)
                     {
                         var error = "SimClient.OnDownloadComplete() failed to dequeue the next download: " + e.Message;
-                        this.SendStatusToHost(LoggingLevel.Error, error);
+                        this.SendStatusToHost(LoggingLevel.Errors, error);
                     }
                 }
 
@@ -1734,7 +1734,7 @@ namespace GalsaNia.Client.Core
                         this.SendPing(product.ServerAddress);
                     }
 
-                    this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.PluginRetryTimerCallback: " + product.ToShortString());
+                    this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.PluginRetryTimerCallback: " + product.ToShortString());
                 }
             }
 
@@ -1750,7 +1750,7 @@ namespace GalsaNia.Client.Core
 
                 if (this.uninstalledProducts.Count == 0)
                 {
-                    this.SendStatusToHost(LoggingLevel.Verbose, "SimClient.PluginRetryTimerCallback: all managed products are installed, plugin retry timer is disposed.");
+                    this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.PluginRetryTimerCallback: all managed products are installed, plugin retry timer is disposed.");
                     this.DisposePluginRetryTimer();
                 }
                 else
@@ -1788,7 +1788,7 @@ namespace GalsaNia.Client.Core
                     var error = "SimClient.Install - installation of " + downloadInfo.ProductId + ", version: "
                         + downloadInfo.ProductVersion + " could not proceed without administrator credentials.";
 
-                    this.SendStatusToHost(LoggingLevel.Error, error);
+                    this.SendStatusToHost(LoggingLevel.Errors, error);
                     canInstall = false;
                 }
             }
@@ -1855,7 +1855,7 @@ namespace GalsaNia.Client.Core
             var serverAddress = this.pluginManager.GetServerAddress(product.ProductId);
             if (serverAddress != null)
             {
-                this.SendInstallStatus(serverAddress, product.UpgradeId, ClientUpgradeState.InstallProgress);
+                this.SendInstallStatus(serverAddress, product.UpgradeId, ClientUpgradeState.Installing);
             }
 
             this.installer = new Installer();
@@ -1869,22 +1869,22 @@ namespace GalsaNia.Client.Core
                 var error = "SimClient.Install - installation of " + product.ProductId + ", version: "
                     + product.ProductVersion + " failed: " + installerErrorDescription;
 
-                this.SendStatusToHost(LoggingLevel.Verbose, error);
+                this.SendStatusToHost(LoggingLevel.VerboseTracing, error);
 
                 if (serverAddress != null)
                 {
-                    this.SendInstallStatus(serverAddress, product.UpgradeId, ClientUpgradeState.InstallFailure);
+                    this.SendInstallStatus(serverAddress, product.UpgradeId, ClientUpgradeState.InstallFailed);
                 }
             }
             else
             {
                 var message = "SimClient.Install - installation of " + product.ProductId + ", version: "
                     + product.ProductVersion + " started.";
-                this.SendStatusToHost(LoggingLevel.Verbose, message);
+                this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
 
                 if (serverAddress != null)
                 {
-                    this.SendInstallStatus(serverAddress, product.UpgradeId, ClientUpgradeState.InstallProgress);
+                    this.SendInstallStatus(serverAddress, product.UpgradeId, ClientUpgradeState.Installing);
                 }
             }
         }
@@ -1897,12 +1897,12 @@ namespace GalsaNia.Client.Core
             if (installInfo != null)
             {
                 var error = installInfo.ToShortString() + " installation failed: " + e.GetException().Message;
-                this.SendStatusToHost(LoggingLevel.Error, error);
+                this.SendStatusToHost(LoggingLevel.Errors, error);
 
                 var serverAddress = this.pluginManager.GetServerAddress(installInfo.ProductId);
                 if (serverAddress != null)
                 {
-                    this.SendInstallStatus(serverAddress, installInfo.UpgradeId, ClientUpgradeState.InstallError);
+                    this.SendInstallStatus(serverAddress, installInfo.UpgradeId, ClientUpgradeState.InstallFailed);
                 }
 
                 if (this.InstallationComplete != null && this.creationContext != null)
@@ -1920,12 +1920,12 @@ namespace GalsaNia.Client.Core
 
             var message = "SimClient.OnInstallProgress - progress: " + e.Product.ToShortString()
                 + ", " + e.ProgressPercentage + "%";
-            this.SendStatusToHost(LoggingLevel.Verbose, message);
+            this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
 
             var serverAddress = this.pluginManager.GetServerAddress(e.Product.ProductId);
             if (serverAddress != null)
             {
-                this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.InstallProgress, e.ProgressPercentage);
+                this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.Installing, e.ProgressPercentage);
             }
         }
 
@@ -1948,7 +1948,7 @@ namespace GalsaNia.Client.Core
                 Trace.WriteLine("Installation was canceled.");
                 var cancelMessage = "SimClient.OnInstallComplete - installation was cancelled: "
                     + e.Product.ToShortString() + ", " + e.Product.UpgradeId;
-                this.SendStatusToHost(LoggingLevel.Verbose, cancelMessage);
+                this.SendStatusToHost(LoggingLevel.VerboseTracing, cancelMessage);
             }
             else if (e.Error == null)
             {
@@ -1962,8 +1962,8 @@ namespace GalsaNia.Client.Core
                             var error = "Update: " + e.Product.ToShortString()
                                 + " completed but failed to produce the expected version";
                             var message = "SimClient.OnInstallComplete - install failed: " + error;
-                            this.SendStatusToHost(LoggingLevel.Verbose, message);
-                            this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.InstallFailure, 0);
+                            this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
+                            this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.InstallFailed, 0);
 
                             // Send log event to the server.
                             var description = "Installation failed - Workstation: " + Environment.MachineName
@@ -1984,8 +1984,8 @@ namespace GalsaNia.Client.Core
                         {
                             var message = "SimClient.OnInstallComplete - install completed successfully: "
                                 + e.Product.ToShortString() + ", " + e.Product.UpgradeId;
-                            this.SendStatusToHost(LoggingLevel.Verbose, message);
-                            this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.Completed, 100);
+                            this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
+                            this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.UpgradeSuccess, 100);
 
                             // Send log event to the server.
                             var description = "Installation successful - Workstation: " + Environment.MachineName
@@ -2010,12 +2010,12 @@ namespace GalsaNia.Client.Core
 
                 if (serverAddress != null)
                 {
-                    this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.InstallFailure);
+                    this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.InstallFailed);
                     this.SendLogEvent(serverAddress, error);
                 }
 
                 var message = "SimClient.OnInstallComplete - installation failed: " + error;
-                this.SendStatusToHost(LoggingLevel.Error, message);
+                this.SendStatusToHost(LoggingLevel.Errors, message);
 
                 // send desktop notification
                 var stringBuilder = new StringBuilder();
@@ -2113,7 +2113,7 @@ namespace GalsaNia.Client.Core
             }
             catch (Exception)
             {
-                this.loggingLevel = LoggingLevel.Error;
+                this.loggingLevel = LoggingLevel.Errors;
             }
         }
 
@@ -2126,14 +2126,14 @@ namespace GalsaNia.Client.Core
                 {
                     this.clientManagementPort = Convert.ToString(8110);
                     var error = "SimClient.Start: no ClientManagementPort setting from config file. Defaulting to: " + this.clientManagementPort;
-                    this.SendStatusToHost(LoggingLevel.Warning, error);
+                    this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, error);
                 }
             }
             catch (Exception)
             {
                 this.clientManagementPort = Convert.ToString(8110);
                 var error = "SimClient.Start: no ClientManagementPort setting from config file. Defaulting to: " + this.clientManagementPort;
-                this.SendStatusToHost(LoggingLevel.Warning, error);
+                this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, error);
             }
         }
 
