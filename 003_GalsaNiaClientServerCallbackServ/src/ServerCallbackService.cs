@@ -116,6 +116,12 @@ namespace GalsaNia.Client.ServerCallbackService
     {
       var operationContext = OperationContext.Current;
       var prop = operationContext.IncomingMessageProperties;
+      if (!prop.ContainsKey(RemoteEndpointMessageProperty.Name))
+      {
+        // The host's net.tcp sets no remote endpoint property: take the peer from the channel's remote address.
+        return operationContext.Channel.RemoteAddress.Uri.Host;
+      }
+
       var endpointProperty =
           (RemoteEndpointMessageProperty)prop[RemoteEndpointMessageProperty.Name];
 

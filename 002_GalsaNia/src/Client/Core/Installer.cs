@@ -222,7 +222,7 @@ namespace GalsaNia.Client.Core
                             Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), 
                             @"Sage");
 
-                        var patchInstallerExe = Path.Combine(sageInstallFolder, @"SYSAREN\SIM\Sage.SYSAREN.Sim.PatchInstaller.exe");
+                        var patchInstallerExe = Path.Combine(sageInstallFolder, @"SYSAREN", @"SIM", @"Sage.SYSAREN.Sim.PatchInstaller.exe");
 
                         // Use a local file because we'll run hold the file handle and prevent Patch.exe installer from updating the file
                         var localFilePath =

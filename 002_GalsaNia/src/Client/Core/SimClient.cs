@@ -33,7 +33,7 @@ namespace GalsaNia.Client.Core
         private const int DefaultDownloadRetryInterval = 300000;
 
         // Data folder keys for the SimClient
-        private const string SimAppDataFolder = @"Sage\SimClient";
+        private static readonly string SimAppDataFolder = Path.Combine("Sage", "SimClient");
 
         // Data folder keys for the SimClient
         private const string SettingsFolder = "SimClientSettings";
@@ -110,7 +110,7 @@ namespace GalsaNia.Client.Core
             get
             {
                 string programFilesDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                string sageProgramFolder = programFilesDirectory + @"\Sage\Sim\ManagedClientProductsPlugins";
+                string sageProgramFolder = Path.Combine(programFilesDirectory, "Sage", "Sim", "ManagedClientProductsPlugins");
 
                 try
                 {

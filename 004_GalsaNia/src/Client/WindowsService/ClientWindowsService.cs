@@ -34,8 +34,16 @@ namespace GalsaNia.Client.WindowsService
 
             this.eventLog.Source = SourceName;
             this.eventLog.Log = ClientLogName;
-            this.eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 7);
-            this.eventLog.MaximumKilobytes = 10240;
+            try
+            {
+                this.eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 7);
+                this.eventLog.MaximumKilobytes = 10240;
+            }
+            catch (NotSupportedException exception)
+            {
+                // The host's event log keeps its own size and overflow policy.
+                Trace.WriteLine("ClientWindowsService: event log settings not supported: " + exception.Message);
+            }
         }
 
         protected override void OnStart(string[] args)

@@ -12,7 +12,7 @@ namespace GalsaNia.Client.WindowsService
         private static int Main(string[] args)
         {
             int errorCode = 0;
-            if (args != null)
+            if (args != null && args.Length > 0)
             {
                 ServiceStatus serviceStatus = GetServiceStatus(ClientWindowsService.ServiceBaseServiceName);
                 if (IsInstallCommand(args))
