@@ -200,7 +200,10 @@ namespace GalsaNia.Client.Core
                 var binding = new NetTcpBinding(SecurityMode.None)
                 {
                     MaxReceivedMessageSize = data.FileSize + 1000000, 
-                    TransferMode = TransferMode.Streamed
+                    TransferMode = TransferMode.Streamed,
+
+                    // Mono's reader counts the streamed file as string content
+                    ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max
                 };
 
                 // create a channel for file transfer
