@@ -7,6 +7,7 @@ namespace GalsaNia.Client.Core
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using System.Runtime.CompilerServices;
     using System.Security.AccessControl;
     using System.ServiceModel;
     using System.Text;
@@ -903,6 +904,7 @@ namespace GalsaNia.Client.Core
             this.SendStatusToHost(LoggingLevel.VerboseTracing, e.FileName + " - " + e.ErrorDescription);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // one call at a time through the shared proxy
         private bool SendPing(string ipAddress)
         {
             var success = false;
@@ -982,6 +984,7 @@ namespace GalsaNia.Client.Core
             return success;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // one call at a time through the shared proxy
         private void SendAcknowledge(string ipAddress)
         {
             if (this.proxy != null)
@@ -1023,6 +1026,7 @@ namespace GalsaNia.Client.Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // one call at a time through the shared proxy
         private void SendDisconnecting()
         {
             if (this.pluginManager == null || this.pluginManager.Servers == null ||
@@ -1072,6 +1076,7 @@ namespace GalsaNia.Client.Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // one call at a time through the shared proxy
         private void SendInventory(string ipAddress)
         {
             if (this.proxy != null)
@@ -1150,6 +1155,7 @@ namespace GalsaNia.Client.Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // one call at a time through the shared proxy
         private void SendInventoryChanged(string ipAddress, string productName, string productVersion)
         {
             if (this.proxy != null)
@@ -1194,6 +1200,7 @@ namespace GalsaNia.Client.Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // one call at a time through the shared proxy
         private void SendProductStatusChanged(string ipAddress, InstalledProduct product)
         {
             if (this.proxy != null)
@@ -1238,6 +1245,7 @@ namespace GalsaNia.Client.Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // one call at a time through the shared proxy
         private void SendInstallStatus(string ipAddress, Guid upgradeId, ClientUpgradeState installState, int progress = 0)
         {
             Trace.WriteLine(installState + ", " + progress);
@@ -1290,6 +1298,7 @@ namespace GalsaNia.Client.Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // one call at a time through the shared proxy
         private void SendLogEvent(string ipAddress, string description)
         {
             if (this.proxy != null)
@@ -1875,6 +1884,8 @@ namespace GalsaNia.Client.Core
                 {
                     this.SendInstallStatus(serverAddress, product.UpgradeId, ClientUpgradeState.InstallFailed);
                 }
+
+                this.DisposeInstaller();
             }
             else
             {
