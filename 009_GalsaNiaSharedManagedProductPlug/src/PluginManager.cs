@@ -170,7 +170,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
                     if (result == ManagedProductPluginWrapper.Wrapper.LoadPluginResult.Success)
                     {
                         description = wrapper.CloseProduct();
-                        succeeded = !string.IsNullOrEmpty(description);
+                        succeeded = string.IsNullOrEmpty(description);
                     }
                     else
                     {

@@ -29,8 +29,8 @@ namespace GalsaNia.Shared.ManagedProductPluginWrapper
         public string[] Executables { get; set; }
 
         /// <summary>
-        /// Set by the wrapper when the plugin is loaded, separately from the constructor.
-        /// The SupportedVersion setter does not change it.
+        /// Set by the wrapper when the plugin is loaded, separately from the constructor,
+        /// and by the SupportedVersion setter once the plugin took the value.
         /// </summary>
         public string supportedVersion;
         public string SupportedVersion 
@@ -44,6 +44,7 @@ namespace GalsaNia.Shared.ManagedProductPluginWrapper
                 try
                 {
                     type.GetMethod("set_SupportedVersion").Invoke(instance, new object[] { value });
+                    supportedVersion = value;
                 }
                 catch (Exception)
                 {

@@ -53,19 +53,16 @@ namespace DemoProduct
             get { return Read("CommandLineArgs"); }
         }
 
+        /// <summary>Asks each running process of the product to end (SIGTERM, as a window is asked to close).</summary>
         public string CloseProduct()
         {
             var errors = new List<string>();
             foreach (var process in Executables.SelectMany(Process.GetProcessesByName))
             {
-                try
+                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+                if (!process.WaitForExit(2000))
                 {
-                    process.Kill();
-                    process.WaitForExit(5000);
-                }
-                catch (Exception e)
-                {
-                    errors.Add(process.ProcessName + ": " + e.Message);
+                    errors.Add(process.ProcessName + " (" + process.Id + ") did not close");
                 }
             }
 

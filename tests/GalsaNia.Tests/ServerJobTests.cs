@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Diagnostics;
 using GalsaNia.Shared;
 using Xunit;
 
@@ -31,6 +32,15 @@ namespace GalsaNia.Tests
             return client;
         }
 
+        /// <summary>Starts a copy of a system program under another process name, in the client's folder.</summary>
+        private static Process StartNamed(ClientHost client, string name, string program, string args)
+        {
+            var copy = Path.Combine(client.Work, name);
+            File.Copy(program, copy, true);
+            Process.Start("chmod", "+x " + copy).WaitForExit();
+            return Process.Start(new ProcessStartInfo(copy, args) { UseShellExecute = false });
+        }
+
         private static string Status(Guid upgrade, ClientUpgradeState state, int progress)
         {
             return "InstallStatus " + upgrade + " " + state + " " + progress;
@@ -40,7 +50,7 @@ namespace GalsaNia.Tests
         public void StartupPingsEachDistinctServerOfInstalledProductsAndLaterInstalledOnes()
         {
             using (var server = new ServerRig())
-            using (var client = new ClientHost(new Dictionary<string, string> { { "PluginRetryInterval", "1000" } }))
+            using (var client = new ClientHost(new Dictionary<string, string> { { "PluginRetryInterval", "1000" }, { "LoggingLevel", "4" } }))
             {
                 client.AddProduct("alpha", "1.0");
                 client.AddProduct("beta", "1.0");
@@ -53,6 +63,9 @@ namespace GalsaNia.Tests
 
                 File.WriteAllText(later, File.ReadAllText(later).Replace("InstalledVersion=", "InstalledVersion=1.0"));
                 Assert.True(ClientHost.WaitFor(() => server.Calls.Count(c => c.StartsWith("Ping")) == 3));
+                Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Any(l => l.Contains("all managed products are installed"))));
+                Thread.Sleep(3000);
+                Assert.Equal(3, server.Calls.Count(c => c.StartsWith("Ping")));
             }
         }
 
@@ -190,29 +203,58 @@ namespace GalsaNia.Tests
         }
 
         [Fact]
-        public void MonitoredProductReportsStartAndEndUntilUnmonitored()
+        public void MonitoredProductReportsEachStartAndEndOnceUntilUnmonitored()
         {
+            const string Stopped = "ProductStatusChanged alpha:1.0 stopped", Running = "ProductStatusChanged alpha:1.0 running";
             using (var server = new ServerRig())
-            using (var client = new ClientHost())
+            using (var client = StartClient(server, null))
             {
-                var app = Path.Combine(client.Work, "demoapp");
-                File.Copy("/bin/sleep", app);
-                File.SetAttributes(app, FileAttributes.Normal);
-                System.Diagnostics.Process.Start("chmod", "+x " + app).WaitForExit();
                 client.AddProduct("alpha", "1.0", executables: "demoapp");
+                client.Stop();
                 client.Start();
                 Assert.True(server.Saw("Ping Starting"));
                 server.Server.Command("monitor alpha");
-                Assert.True(server.Saw("ProductStatusChanged alpha:1.0 stopped"));
-                var running = System.Diagnostics.Process.Start(app, "60");
-                Assert.True(server.Saw("ProductStatusChanged alpha:1.0 running"));
-                running.Kill();
-                running.WaitForExit();
+                Assert.True(server.Saw(Stopped));
+                var app = StartNamed(client, "demoapp", "/bin/sleep", "60");
+                Assert.True(server.Saw(Running));
+                Thread.Sleep(6500);
+                app.Kill();
+                app.WaitForExit();
+                Assert.True(ClientHost.WaitFor(() => server.Count(Stopped) == 2));
+                Assert.Equal(1, server.Count(Running));
                 server.Server.Command("unmonitor alpha");
                 Thread.Sleep(500);
                 var count = server.Calls.Length;
                 Thread.Sleep(7000);
                 Assert.Equal(count, server.Calls.Length);
+            }
+        }
+
+        [Fact]
+        public void CloseProductEndsItsProcessesAndReportsWhatItCouldNotClose()
+        {
+            using (var server = new ServerRig())
+            using (var client = StartClient(server, null, "alpha"))
+            {
+                client.AddProduct("beta", "1.0", executables: "demoapp");
+                client.AddProduct("gamma", "1.0", executables: "stubborn");
+                var app = StartNamed(client, "demoapp", "/bin/sleep", "60");
+                var stubborn = StartNamed(client, "stubborn", "/bin/sh", "-c \"trap '' TERM; while :; do sleep 1; done\"");
+                try
+                {
+                    Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Count(l => l.EndsWith("plugin successfully loaded")) >= 3));
+                    server.Server.Command("close beta");
+                    Assert.True(app.WaitForExit(15000));
+                    Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Any(l => l.EndsWith("closed: beta"))));
+
+                    server.Server.Command("close gamma");
+                    Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Any(l => l.Contains("failed to close gamma: Could not close stubborn"))));
+                    Assert.False(stubborn.HasExited);
+                }
+                finally
+                {
+                    stubborn.Kill();
+                }
             }
         }
 

@@ -384,6 +384,7 @@ namespace GalsaNia.Client.Core
                 this.serverCallbackService.NoUpgradeRequiredReceived +=
                     this.OnNoUpgradeRequiredReceived;
                 this.serverCallbackService.MonitorReceived += this.OnMonitorReceived;
+                this.serverCallbackService.CloseProductReceived += this.OnCloseProductReceived;
                 string port;
 
                 try
@@ -446,6 +447,7 @@ namespace GalsaNia.Client.Core
                     this.serverCallbackService.MessageReceived -= this.OnMessageReceived;
                     this.serverCallbackService.NoUpgradeRequiredReceived -= this.OnNoUpgradeRequiredReceived;
                     this.serverCallbackService.MonitorReceived -= this.OnMonitorReceived;
+                    this.serverCallbackService.CloseProductReceived -= this.OnCloseProductReceived;
 
                     this.serverCallbackService = null;
                     Trace.WriteLine("SimClient - ServerCallbackService disposed.");
@@ -597,6 +599,19 @@ namespace GalsaNia.Client.Core
         {
             var message = "OnAcknowledgeReceived - received from: " + e.ServerAddress;
             this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
+        }
+
+        private void OnCloseProductReceived(object sender, StringEventArgs e)
+        {
+            string description;
+            if (this.pluginManager.CloseProduct(e.Value, out description))
+            {
+                this.SendStatusToHost(LoggingLevel.VerboseTracing, "SimClient.OnCloseProductReceived - closed: " + e.Value);
+            }
+            else
+            {
+                this.SendStatusToHost(LoggingLevel.Errors, "SimClient.OnCloseProductReceived - failed to close " + e.Value + ": " + description);
+            }
         }
 
         private void OnMonitorReceived(object sender, MonitorEventArgs e)
@@ -1465,7 +1480,7 @@ namespace GalsaNia.Client.Core
                 }
             }
 
-            foreach (var key in this.monitoredProducts.Keys)
+            foreach (var key in this.monitoredProducts.Keys.ToList())
             {
                 var productInfo = this.pluginManager.GetManagedProduct(key);
                 if (productInfo == null)
@@ -1504,6 +1519,7 @@ namespace GalsaNia.Client.Core
                         IsRunning = isRunning
                     };
                     this.SendProductStatusChanged(productInfo.ServerAddress, statusInfo);
+                    this.monitoredProducts[productInfo.ProductId] = isRunning;
                 }
             }
 
@@ -1731,7 +1747,7 @@ namespace GalsaNia.Client.Core
 
             var newlyInstalledProducts = new List<string>();
 
-            foreach (string productId in this.uninstalledProducts)
+            foreach (string productId in uninstalled)
             {
                 var product = this.pluginManager.RefreshProductInfo(productId);
 
