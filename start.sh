@@ -10,5 +10,8 @@ export MONO_REGISTRY_PATH="$work/registry" MONO_EVENTLOG_TYPE="local:$work/event
 key="$MONO_REGISTRY_PATH/LocalMachine/software/microsoft/net framework setup/ndp/v3.5"
 mkdir -p "$key" "$work/eventlog"
 [ -f "$key/values.xml" ] || printf '<values>\n  <value name="Install" type="int">1</value>\n</values>\n' > "$key/values.xml"
+# The patch installer for .msp upgrades, where the client looks (CommonProgramFiles is empty under Mono).
+mkdir -p "$work/Sage/SYSAREN/SIM"
+cp "$top/stubs/PatchInstaller/bin/Debug/net48/Sage.SYSAREN.Sim.PatchInstaller.exe" "$work/Sage/SYSAREN/SIM/"
 export PATH="$top/stubs/shutdown:$PATH"
 exec mono-service --no-daemon -l:"$work/client.lock" -d:"$work" "$bin/GalsaNia.Client.WindowsService.exe"
