@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.Threading;
+using System.Windows.Forms;
+using GalsaNia.DesktopNotification.ClientLibrary;
+using IDesktopNotificationService = GalsaNia.DesktopNotification.ClientLibrary.DesktopNotificationServiceReference.IDesktopNotificationService;
+using GalsaNia.DesktopNotification.Service;
+using Xunit;
+using Notification = GalsaNia.DesktopNotification.Service.Notification;
+
+namespace GalsaNia.Tests
+{
+    /// <summary>
+    /// The notification service and the tray library's callback, joined over net.tcp duplex on 127.0.0.1
+    /// (the client hosts it on a named pipe, which Mono cannot connect to).
+    /// </summary>
+    public sealed class NotificationTests : IDisposable
+    {
+        private const string Address = "net.tcp://127.0.0.1:8120/SimNotify";
+        private readonly DesktopNotificationService service;
+        private readonly ServiceHost host;
+
+        public NotificationTests()
+        {
+            service = new DesktopNotificationService
+            {
+                SupportedNotifications = new[]
+                {
+                    new Notification("Message", "Sage Update Alert", "A host test.", ToolTipIcon.Info.ToString()),
+                    new Notification("Error", "Error", "An error occurred.", ToolTipIcon.Error.ToString())
+                }
+            };
+            host = new ServiceHost(service);
+            host.AddServiceEndpoint(typeof(GalsaNia.DesktopNotification.Service.IDesktopNotificationService), new NetTcpBinding(SecurityMode.None), Address);
+            host.Open();
+        }
+
+        public void Dispose()
+        {
+            host.Abort();
+        }
+
+        /// <summary>A tray subscriber as NotificationClient joins it: it queries the events and subscribes to those it is told of.</summary>
+        private sealed class Subscriber
+        {
+            public readonly List<NotificationReceivedEventArgs> Received = new List<NotificationReceivedEventArgs>();
+            public readonly DuplexChannelFactory<IDesktopNotificationService> Factory;
+            public readonly IDesktopNotificationService Channel;
+            public string[] Supported;
+
+            public Subscriber(params string[] extraEvents)
+            {
+                var callback = new DesktopNotificationServiceCallback();
+                Factory = new DuplexChannelFactory<IDesktopNotificationService>(new InstanceContext(callback), new NetTcpBinding(SecurityMode.None), Address);
+                Channel = Factory.CreateChannel();
+                callback.OnSupportedEventsChanged += (s, e) =>
+                {
+                    Channel.Subscribe(Concat(e.SupportedEvents, extraEvents));
+                    Supported = e.SupportedEvents;
+                };
+                callback.OnNotificationReceived += (s, e) => { lock (Received) { Received.Add(e); } };
+                Channel.QueryEvents();
+                Assert.True(ClientHost.WaitFor(() => Supported != null, 10000));
+                Settle();
+            }
+
+            /// <summary>One-way calls return before the service ran them: give it time.</summary>
+            public static void Settle()
+            {
+                Thread.Sleep(1000);
+            }
+
+            public int Count
+            {
+                get { lock (Received) { return Received.Count; } }
+            }
+
+            private static string[] Concat(string[] a, string[] b)
+            {
+                var all = new List<string>(a);
+                all.AddRange(b);
+                return all.ToArray();
+            }
+        }
+
+        [Fact]
+        public void SubscriberGetsSupportedEventsAndNotificationsWithMessageOrDefault()
+        {
+            var subscriber = new Subscriber();
+            Assert.Equal(new[] { "Message", "Error" }, subscriber.Supported);
+            service.NotifySubscribers("Message", "Upgrade tonight");
+            service.NotifySubscribers("Error", null);
+            Assert.True(ClientHost.WaitFor(() => subscriber.Count == 2, 10000));
+            Assert.Equal("Sage Update Alert", subscriber.Received[0].Title);
+            Assert.Equal("Upgrade tonight", subscriber.Received[0].Message);
+            Assert.Equal(ToolTipIcon.Info, subscriber.Received[0].Icon);
+            Assert.Equal("An error occurred.", subscriber.Received[1].Message);
+            Assert.Equal(ToolTipIcon.Error, subscriber.Received[1].Icon);
+        }
+
+        [Fact]
+        public void UnsupportedEventNamesAreIgnored()
+        {
+            var subscriber = new Subscriber("Bogus");
+            service.NotifySubscribers("Bogus", "x");
+            service.NotifySubscribers("Error", "still here");
+            Assert.True(ClientHost.WaitFor(() => subscriber.Count == 1, 10000));
+            Thread.Sleep(500);
+            Assert.Equal(1, subscriber.Count);
+            Assert.Equal("still here", subscriber.Received[0].Message);
+        }
+
+        [Fact]
+        public void SubscriberWhoseChannelIsGoneIsDroppedAndOthersStillNotified()
+        {
+            var gone = new Subscriber();
+            var other = new Subscriber();
+            gone.Factory.Abort();
+            service.NotifySubscribers("Message", "first");
+            service.NotifySubscribers("Message", "second");
+            Assert.True(ClientHost.WaitFor(() => other.Count == 2, 20000));
+            Assert.Equal(0, gone.Count);
+        }
+    }
+}
