@@ -7,6 +7,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using GalsaNia.ClientShared;
 using GalsaNia.Shared;
 
@@ -106,8 +107,12 @@ namespace SimServer
             var streamed = new NetTcpBinding(SecurityMode.None) { TransferMode = TransferMode.Streamed, MaxReceivedMessageSize = long.MaxValue };
             downloadHost.AddServiceEndpoint(typeof(IStreamingDownload), streamed, "net.tcp://localhost:" + downloadPort + "/SimServer/ClientDownloadService");
             clientUri = "net.tcp://" + clientAddress + ":" + callbackPort + "/SimClient/ServerCallbackService";
-            managerHost.Open();
-            downloadHost.Open();
+            foreach (var host in new[] { managerHost, downloadHost })
+            {
+                // A server takes many clients' short sessions at once (the host's default allows 10).
+                host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1000, MaxConcurrentCalls = 1000, MaxConcurrentInstances = 1000 });
+                host.Open();
+            }
         }
 
         public ClientManagerService Manager { get; private set; }

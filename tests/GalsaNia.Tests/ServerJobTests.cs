@@ -139,7 +139,7 @@ namespace GalsaNia.Tests
             using (var client = StartClient(server, null, "alpha"))
             {
                 var foreign = Path.Combine(client.Work, "Foreign.exe");
-                File.Copy(typeof(Uri).Assembly.Location, foreign);
+                File.Copy(typeof(Xunit.Abstractions.ITestOutputHelper).Assembly.Location, foreign);
                 var id = server.Server.Upgrade("alpha", "2.0", foreign, "/version:2.0");
                 Assert.True(server.Saw(Status(id, ClientUpgradeState.InstallFailed, 0)));
                 Assert.DoesNotContain(server.Calls, c => c.StartsWith("InstallStatus " + id + " Installing 25"));
@@ -182,7 +182,9 @@ namespace GalsaNia.Tests
             using (var client = StartClient(server, null, "alpha", "beta"))
             {
                 var first = server.Server.Upgrade("alpha", "2.0", Installer, "/version:2.0");
-                var second = server.Server.Upgrade("beta", "4.0", Installer, "/version:4.0");
+                var other = Path.Combine(client.Work, "BetaInstaller.exe");
+                File.Copy(Installer, other);
+                var second = server.Server.Upgrade("beta", "4.0", other, "/version:4.0");
                 Assert.True(server.Saw(Status(first, ClientUpgradeState.UpgradeSuccess, 100)));
                 Assert.True(server.Saw(Status(second, ClientUpgradeState.UpgradeSuccess, 100)));
             }
@@ -234,15 +236,16 @@ namespace GalsaNia.Tests
         public void CloseProductEndsItsProcessesAndReportsWhatItCouldNotClose()
         {
             using (var server = new ServerRig())
-            using (var client = StartClient(server, null, "alpha"))
+            using (var client = new ClientHost(new Dictionary<string, string> { { "LoggingLevel", "4" } }))
             {
                 client.AddProduct("beta", "1.0", executables: "demoapp");
                 client.AddProduct("gamma", "1.0", executables: "stubborn");
+                client.Start();
                 var app = StartNamed(client, "demoapp", "/bin/sleep", "60");
                 var stubborn = StartNamed(client, "stubborn", "/bin/sh", "-c \"trap '' TERM; while :; do sleep 1; done\"");
                 try
                 {
-                    Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Count(l => l.EndsWith("plugin successfully loaded")) >= 3));
+                    Assert.True(server.Saw("Ping Starting"));
                     server.Server.Command("close beta");
                     Assert.True(app.WaitForExit(15000));
                     Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Any(l => l.EndsWith("closed: beta"))));

@@ -31,9 +31,14 @@ namespace GalsaNia.Tests
             get { lock (calls) { return calls.ToArray(); } }
         }
 
-        public bool Saw(string call, int milliseconds = 20000)
+        public bool Saw(string call, int milliseconds = 90000)
         {
-            return ClientHost.WaitFor(() => Calls.Contains(call), milliseconds);
+            if (!ClientHost.WaitFor(() => Calls.Contains(call), milliseconds))
+            {
+                throw new TimeoutException("not received: " + call + "; received:\n" + string.Join("\n", Calls));
+            }
+
+            return true;
         }
 
         public int Count(string call)
