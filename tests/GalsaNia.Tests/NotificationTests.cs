@@ -15,15 +15,14 @@ namespace GalsaNia.Tests
     /// The notification service and the tray library's callback, joined over net.tcp duplex on 127.0.0.1
     /// (the client hosts it on a named pipe, which Mono cannot connect to).
     /// </summary>
-    public sealed class NotificationTests : IDisposable
+    public sealed class NotificationTests
     {
         private const string Address = "net.tcp://127.0.0.1:8120/SimNotify";
-        private readonly DesktopNotificationService service;
-        private readonly ServiceHost host;
 
-        public NotificationTests()
+        // One service for all the tests (see ServerRig on reopening a port under Mono).
+        private static readonly Lazy<DesktopNotificationService> SharedService = new Lazy<DesktopNotificationService>(() =>
         {
-            service = new DesktopNotificationService
+            var notifications = new DesktopNotificationService
             {
                 SupportedNotifications = new[]
                 {
@@ -31,15 +30,13 @@ namespace GalsaNia.Tests
                     new Notification("Error", "Error", "An error occurred.", ToolTipIcon.Error.ToString())
                 }
             };
-            host = new ServiceHost(service);
+            var host = new ServiceHost(notifications);
             host.AddServiceEndpoint(typeof(GalsaNia.DesktopNotification.Service.IDesktopNotificationService), new NetTcpBinding(SecurityMode.None), Address);
             host.Open();
-        }
+            return notifications;
+        });
 
-        public void Dispose()
-        {
-            host.Abort();
-        }
+        private readonly DesktopNotificationService service = SharedService.Value;
 
         /// <summary>A tray subscriber as NotificationClient joins it: it queries the events and subscribes to those it is told of.</summary>
         private sealed class Subscriber

@@ -72,10 +72,10 @@ namespace GalsaNia.Tests
         [Fact]
         public void ServerThatIsDownIsPingedAgainUntilItAnswers()
         {
-            using (var client = StartClient(null, null, "alpha"))
+            using (var client = StartClient(null, new Dictionary<string, string> { { "ClientManagementPort", "8130" } }, "alpha"))
             {
                 Thread.Sleep(2000);
-                using (var server = new ServerRig())
+                using (var server = new ServerRig(8130, 8131))
                 {
                     Assert.True(server.Saw("Ping Running", 15000));
                 }

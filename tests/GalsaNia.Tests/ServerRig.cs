@@ -6,13 +6,37 @@ using SimServer;
 namespace GalsaNia.Tests
 {
     /// <summary>The SimServer stand-in hosted in the test, with the calls it received.</summary>
+    /// <remarks>
+    /// Mono's net.tcp listener, closed and opened again on the same port in one process, now and then
+    /// leaves a new connection without its preamble ack: the tests share one server on the client's ports.
+    /// </remarks>
     public sealed class ServerRig : IDisposable
     {
+        private static readonly Lazy<ServerRig> SharedRig = new Lazy<ServerRig>(() => new ServerRig(8110, 8111) { shared = true });
         private readonly List<string> calls = new List<string>();
+        private bool shared;
 
-        public ServerRig()
+        public ServerRig() : this(0, 0)
         {
-            Server = new Server(8110, 8111, "127.0.0.1", ClientHost.CallbackPort);
+            var rig = SharedRig.Value;
+            Server = rig.Server;
+            calls = rig.calls;
+            lock (calls)
+            {
+                calls.Clear();
+            }
+
+            shared = true;
+        }
+
+        public ServerRig(int managementPort, int downloadPort)
+        {
+            if (managementPort == 0)
+            {
+                return;
+            }
+
+            Server = new Server(managementPort, downloadPort, "127.0.0.1", ClientHost.CallbackPort);
             Server.Manager.Received += line =>
             {
                 // Each call names the client's machine second: leave it out.
@@ -48,7 +72,10 @@ namespace GalsaNia.Tests
 
         public void Dispose()
         {
-            Server.Dispose();
+            if (!shared)
+            {
+                Server.Dispose();
+            }
         }
     }
 }
