@@ -12,15 +12,15 @@ namespace GalsaNia.Tests
     /// </remarks>
     public sealed class ServerRig : IDisposable
     {
-        private static readonly Lazy<ServerRig> SharedRig = new Lazy<ServerRig>(() => new ServerRig(8110, 8111) { shared = true });
+        private static readonly Lazy<ServerRig> SharedRig = new Lazy<ServerRig>(() => new ServerRig(8110, 8111));
         private readonly List<string> calls = new List<string>();
-        private bool shared;
+        private readonly bool shared;
 
-        public ServerRig() : this(0, 0)
+        /// <summary>The shared server on the client's default ports, with no calls received yet.</summary>
+        public ServerRig()
         {
-            var rig = SharedRig.Value;
-            Server = rig.Server;
-            calls = rig.calls;
+            Server = SharedRig.Value.Server;
+            calls = SharedRig.Value.calls;
             lock (calls)
             {
                 calls.Clear();
@@ -29,13 +29,9 @@ namespace GalsaNia.Tests
             shared = true;
         }
 
+        /// <summary>A server of its own on other ports, closed when disposed.</summary>
         public ServerRig(int managementPort, int downloadPort)
         {
-            if (managementPort == 0)
-            {
-                return;
-            }
-
             Server = new Server(managementPort, downloadPort, "127.0.0.1", ClientHost.CallbackPort);
             Server.Manager.Received += line =>
             {
