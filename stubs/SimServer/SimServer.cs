@@ -109,7 +109,7 @@ namespace SimServer
             clientUri = "net.tcp://" + clientAddress + ":" + callbackPort + "/SimClient/ServerCallbackService";
             foreach (var host in new[] { managerHost, downloadHost })
             {
-                // A server takes many clients' short sessions at once (the host's default allows 10).
+                // A server takes many clients' short sessions at once.
                 host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1000, MaxConcurrentCalls = 1000, MaxConcurrentInstances = 1000 });
                 host.Open();
             }
