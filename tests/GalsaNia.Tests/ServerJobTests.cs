@@ -12,11 +12,9 @@ namespace GalsaNia.Tests
     /// <summary>The jobs a management server starts, through the client as the service runs it and the stand-ins.</summary>
     public class ServerJobTests
     {
-        private static readonly string Installer = Path.Combine(ClientHost.StubBin("DemoInstaller"), "DemoInstaller.exe");
-
         private static ClientHost StartClient(ServerRig server, Dictionary<string, string> settings, params string[] products)
         {
-            var client = new ClientHost(settings ?? new Dictionary<string, string> { { "LoggingLevel", "4" } });
+            var client = new ClientHost(settings ?? new Dictionary<string, string> { { "LoggingLevel", "4" } }, server: server);
             foreach (var product in products)
             {
                 client.AddProduct(product, "1.0");
@@ -41,16 +39,11 @@ namespace GalsaNia.Tests
             return Process.Start(new ProcessStartInfo(copy, args) { UseShellExecute = false });
         }
 
-        private static string Status(Guid upgrade, ClientUpgradeState state, int progress)
-        {
-            return "InstallStatus " + upgrade + " " + state + " " + progress;
-        }
-
         [Fact]
         public void StartupPingsEachDistinctServerOfInstalledProductsAndLaterInstalledOnes()
         {
             using (var server = new ServerRig())
-            using (var client = new ClientHost(new Dictionary<string, string> { { "PluginRetryInterval", "1000" }, { "LoggingLevel", "4" } }))
+            using (var client = new ClientHost(new Dictionary<string, string> { { "PluginRetryInterval", "1000" }, { "LoggingLevel", "4" } }, server: server))
             {
                 client.AddProduct("alpha", "1.0");
                 client.AddProduct("beta", "1.0");
@@ -121,12 +114,12 @@ namespace GalsaNia.Tests
             using (var server = new ServerRig())
             using (var client = StartClient(server, null, "alpha"))
             {
-                var id = server.Server.Upgrade("alpha", "2.0", Installer, "/version:2.0");
+                var id = server.Server.Upgrade("alpha", "2.0", ClientHost.Installer, "/version:2.0");
                 Assert.True(server.Saw("LogEvent Installation successful - Workstation: " + Environment.MachineName + ", Product: alpha, Version: 2.0"));
                 var calls = server.Calls;
-                Assert.Contains(Status(id, ClientUpgradeState.UpgradeSuccess, 100), calls);
+                Assert.Contains(ServerRig.Status(id, ClientUpgradeState.UpgradeSuccess, 100), calls);
                 Assert.Contains(calls, c => c.StartsWith("InstallStatus " + id + " Downloading"));
-                Assert.Contains(Status(id, ClientUpgradeState.Installing, 50), calls);
+                Assert.Contains(ServerRig.Status(id, ClientUpgradeState.Installing, 50), calls);
                 Assert.Contains("InventoryChanged alpha:2.0", calls);
                 Assert.Contains("InstalledVersion=2.0", File.ReadAllText(Path.Combine(client.PluginFolder, "alpha", "product.txt")));
             }
@@ -141,21 +134,21 @@ namespace GalsaNia.Tests
                 var foreign = Path.Combine(client.Work, "Foreign.exe");
                 File.Copy(typeof(Xunit.Abstractions.ITestOutputHelper).Assembly.Location, foreign);
                 var id = server.Server.Upgrade("alpha", "2.0", foreign, "/version:2.0");
-                Assert.True(server.Saw(Status(id, ClientUpgradeState.InstallFailed, 0)));
+                Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.InstallFailed, 0)));
                 Assert.DoesNotContain(server.Calls, c => c.StartsWith("InstallStatus " + id + " Installing 25"));
 
-                id = server.Server.Upgrade("alpha", "3.0", Installer, "/version:2.5");
-                Assert.True(server.Saw(Status(id, ClientUpgradeState.InstallFailed, 0)));
+                id = server.Server.Upgrade("alpha", "3.0", ClientHost.Installer, "/version:2.5");
+                Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.InstallFailed, 0)));
                 Assert.True(ClientHost.WaitFor(() => server.Calls.Any(c => c.StartsWith("LogEvent Installation failed"))));
-                Assert.DoesNotContain(Status(id, ClientUpgradeState.UpgradeSuccess, 100), server.Calls);
+                Assert.DoesNotContain(ServerRig.Status(id, ClientUpgradeState.UpgradeSuccess, 100), server.Calls);
 
-                id = server.Server.Upgrade("alpha", "4.0", Installer, "/version:4.0", i => i.ImpersonationRequired = true);
-                Assert.True(server.Saw(Status(id, ClientUpgradeState.InstallAbortedInsufficientCredentials, 0)));
+                id = server.Server.Upgrade("alpha", "4.0", ClientHost.Installer, "/version:4.0", i => i.ImpersonationRequired = true);
+                Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.InstallAbortedInsufficientCredentials, 0)));
                 Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Any(l => l.Contains("insufficient credentials to install: alpha(4.0)"))));
                 Assert.Contains("InstalledVersion=2.5", File.ReadAllText(Path.Combine(client.PluginFolder, "alpha", "product.txt")));
 
                 // The client knows no server for an unknown product: it only logs the refusal.
-                server.Server.Upgrade("nosuchproduct", "2.0", Installer, "/version:2.0");
+                server.Server.Upgrade("nosuchproduct", "2.0", ClientHost.Installer, "/version:2.0");
                 Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Any(l => l.Contains("nosuchproduct - failed to initiate download"))));
             }
         }
@@ -168,10 +161,10 @@ namespace GalsaNia.Tests
             using (var client = StartClient(server, settings, "alpha"))
             {
                 var gone = Path.Combine(client.Work, "Gone.exe");
-                File.Copy(Installer, gone);
+                File.Copy(ClientHost.Installer, gone);
                 var id = server.Server.Upgrade("alpha", "2.0", gone, "/version:2.0", i => File.Delete(gone));
-                Assert.True(server.Saw(Status(id, ClientUpgradeState.DownloadErrorRetryLimitReached, 1)));
-                Assert.Contains(Status(id, ClientUpgradeState.DownloadErrorRetry, 0), server.Calls);
+                Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.DownloadErrorRetryLimitReached, 1)));
+                Assert.Contains(ServerRig.Status(id, ClientUpgradeState.DownloadErrorRetry, 0), server.Calls);
             }
         }
 
@@ -181,12 +174,12 @@ namespace GalsaNia.Tests
             using (var server = new ServerRig())
             using (var client = StartClient(server, null, "alpha", "beta"))
             {
-                var first = server.Server.Upgrade("alpha", "2.0", Installer, "/version:2.0");
+                var first = server.Server.Upgrade("alpha", "2.0", ClientHost.Installer, "/version:2.0");
                 var other = Path.Combine(client.Work, "BetaInstaller.exe");
-                File.Copy(Installer, other);
+                File.Copy(ClientHost.Installer, other);
                 var second = server.Server.Upgrade("beta", "4.0", other, "/version:4.0");
-                Assert.True(server.Saw(Status(first, ClientUpgradeState.UpgradeSuccess, 100)));
-                Assert.True(server.Saw(Status(second, ClientUpgradeState.UpgradeSuccess, 100)));
+                Assert.True(server.Saw(ServerRig.Status(first, ClientUpgradeState.UpgradeSuccess, 100)));
+                Assert.True(server.Saw(ServerRig.Status(second, ClientUpgradeState.UpgradeSuccess, 100)));
             }
         }
 
@@ -236,7 +229,7 @@ namespace GalsaNia.Tests
         public void CloseProductEndsItsProcessesAndReportsWhatItCouldNotClose()
         {
             using (var server = new ServerRig())
-            using (var client = new ClientHost(new Dictionary<string, string> { { "LoggingLevel", "4" } }))
+            using (var client = new ClientHost(new Dictionary<string, string> { { "LoggingLevel", "4" } }, server: server))
             {
                 client.AddProduct("beta", "1.0", executables: "demoapp");
                 client.AddProduct("gamma", "1.0", executables: "stubborn");

@@ -1,37 +1,34 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using SimServer;
 
 namespace GalsaNia.Tests
 {
     /// <summary>The SimServer stand-in hosted in the test, with the calls it received.</summary>
     /// <remarks>
-    /// Mono's net.tcp listener, closed and opened again on the same port in one process, now and then
-    /// leaves a new connection without its preamble ack: the tests share one server on the client's ports.
+    /// Mono's net.tcp listener now and then accepts a connection and never sends its preamble ack, more
+    /// often the more connections it has served: each test has a server of its own on ports of its own.
     /// </remarks>
     public sealed class ServerRig : IDisposable
     {
-        private static readonly Lazy<ServerRig> SharedRig = new Lazy<ServerRig>(() => new ServerRig(8110, 8111));
+        private static int nextPort = 8140;
         private readonly List<string> calls = new List<string>();
-        private readonly bool shared;
 
-        /// <summary>The shared server on the client's default ports, with no calls received yet.</summary>
-        public ServerRig()
+        /// <summary>A server on the next two free ports of the tests.</summary>
+        public ServerRig() : this(Interlocked.Add(ref nextPort, 2) - 2)
         {
-            Server = SharedRig.Value.Server;
-            calls = SharedRig.Value.calls;
-            lock (calls)
-            {
-                calls.Clear();
-            }
-
-            shared = true;
         }
 
-        /// <summary>A server of its own on other ports, closed when disposed.</summary>
+        private ServerRig(int managementPort) : this(managementPort, managementPort + 1)
+        {
+        }
+
         public ServerRig(int managementPort, int downloadPort)
         {
+            ManagementPort = managementPort;
+            DownloadPort = downloadPort;
             Server = new Server(managementPort, downloadPort, "127.0.0.1", ClientHost.CallbackPort);
             Server.Manager.Received += line =>
             {
@@ -45,6 +42,10 @@ namespace GalsaNia.Tests
         }
 
         public Server Server { get; private set; }
+
+        public int ManagementPort { get; private set; }
+
+        public int DownloadPort { get; private set; }
 
         public string[] Calls
         {
@@ -61,6 +62,12 @@ namespace GalsaNia.Tests
             return true;
         }
 
+        /// <summary>The InstallStatus call the client makes for an upgrade.</summary>
+        public static string Status(Guid upgrade, GalsaNia.Shared.ClientUpgradeState state, int progress)
+        {
+            return "InstallStatus " + upgrade + " " + state + " " + progress;
+        }
+
         public int Count(string call)
         {
             return Calls.Count(c => c == call);
@@ -68,10 +75,7 @@ namespace GalsaNia.Tests
 
         public void Dispose()
         {
-            if (!shared)
-            {
-                Server.Dispose();
-            }
+            Server.Dispose();
         }
     }
 }

@@ -12,18 +12,11 @@ namespace GalsaNia.Tests
     {
         private const string Account = "nobody";
 
-        private static readonly string Installer = Path.Combine(ClientHost.StubBin("DemoInstaller"), "DemoInstaller.exe");
-
-        private static string Status(Guid upgrade, ClientUpgradeState state, int progress)
-        {
-            return "InstallStatus " + upgrade + " " + state + " " + progress;
-        }
-
         [Fact]
         public void PatchUpgradeRunsThePatchInstaller()
         {
             using (var server = new ServerRig())
-            using (var client = new ClientHost())
+            using (var client = new ClientHost(server: server))
             {
                 var state = client.AddProduct("alpha", "1.0");
                 client.Start();
@@ -31,7 +24,7 @@ namespace GalsaNia.Tests
                 var patch = Path.Combine(client.Work, "alpha-2.0.msp");
                 File.WriteAllText(patch, "State=" + state + "\nVersion=2.0\n");
                 var id = server.Server.Upgrade("alpha", "2.0", patch, string.Empty);
-                Assert.True(server.Saw(Status(id, ClientUpgradeState.UpgradeSuccess, 100)));
+                Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.UpgradeSuccess, 100)));
                 Assert.Contains("InstalledVersion=2.0", File.ReadAllText(state));
             }
         }
@@ -40,7 +33,7 @@ namespace GalsaNia.Tests
         public void ImpersonatedUpgradeRunsAsTheNamedAccountAndUnknownAccountsAreRefused()
         {
             using (var server = new ServerRig())
-            using (var client = new ClientHost())
+            using (var client = new ClientHost(server: server))
             {
                 var state = client.AddProduct("alpha", "1.0");
                 Process.Start("chmod", "-R a+rwX " + client.Work).WaitForExit();
@@ -48,12 +41,12 @@ namespace GalsaNia.Tests
                 Assert.True(server.Saw("Ping Starting"));
                 var whoami = Path.Combine(client.Work, "whoami.txt");
 
-                var id = server.Server.Upgrade("alpha", "2.0", Installer, "/version:2.0 /whoami:" + whoami, i => Impersonate(i, "nosuchuser"));
-                Assert.True(server.Saw(Status(id, ClientUpgradeState.InstallFailed, 0)));
+                var id = server.Server.Upgrade("alpha", "2.0", ClientHost.Installer, "/version:2.0 /whoami:" + whoami, i => Impersonate(i, "nosuchuser"));
+                Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.InstallFailed, 0)));
                 Assert.False(File.Exists(whoami));
 
-                id = server.Server.Upgrade("alpha", "2.0", Installer, "/version:2.0 /whoami:" + whoami, i => Impersonate(i, Account));
-                Assert.True(server.Saw(Status(id, ClientUpgradeState.UpgradeSuccess, 100)));
+                id = server.Server.Upgrade("alpha", "2.0", ClientHost.Installer, "/version:2.0 /whoami:" + whoami, i => Impersonate(i, Account));
+                Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.UpgradeSuccess, 100)));
                 Assert.Equal(Uid(Account), File.ReadAllText(whoami));
                 Assert.Contains("InstalledVersion=2.0", File.ReadAllText(state));
             }
