@@ -107,10 +107,14 @@ namespace SimServer
             var streamed = new NetTcpBinding(SecurityMode.None) { TransferMode = TransferMode.Streamed, MaxReceivedMessageSize = long.MaxValue };
             downloadHost.AddServiceEndpoint(typeof(IStreamingDownload), streamed, "net.tcp://localhost:" + downloadPort + "/SimServer/ClientDownloadService");
             clientUri = "net.tcp://" + clientAddress + ":" + callbackPort + "/SimClient/ServerCallbackService";
+            // One session at a time on the manager's port. Mono's listener compares each new connection's peer with
+            // those of its open sessions; a session that closes meanwhile throws there, and the new connection is
+            // dropped unanswered (its caller waits for the preamble ack for good). The next session is taken only
+            // once the last one is closed and gone from that list.
+            managerHost.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1 });
+            downloadHost.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1000, MaxConcurrentCalls = 1000, MaxConcurrentInstances = 1000 });
             foreach (var host in new[] { managerHost, downloadHost })
             {
-                // A server takes many clients' short sessions at once.
-                host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1000, MaxConcurrentCalls = 1000, MaxConcurrentInstances = 1000 });
                 host.Open();
             }
         }
