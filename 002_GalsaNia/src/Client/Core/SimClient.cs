@@ -1574,30 +1574,31 @@ namespace GalsaNia.Client.Core
 
         private void StartDownload(DownloadJob downloadJob)
         {
-            if (this.downloader != null)
+            // The look at the downloader and its start are one step with the dispose and dequeue in OnDownloadComplete.
+            lock (this.downloadQueue)
             {
-                lock (this.downloadQueue)
+                if (this.downloader != null)
                 {
                     this.downloadQueue.Enqueue(downloadJob);
                 }
-            }
-            else
-            {
-                var serverAddress = this.pluginManager.GetServerAddress(downloadJob.Download.ProductId);
-                if (serverAddress != null)
-                {
-                    this.SendInstallStatus(serverAddress, downloadJob.Download.UpgradeId, ClientUpgradeState.Downloading);
-                    var programDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                    var sageAppData = Path.Combine(programDataFolder, SimClient.SimAppDataFolder);
-                    var upgradesFolder = Path.Combine(sageAppData, SimClient.UpgradesFolder);
-                    this.downloader = new Downloader(this.creationContext);
-                    this.downloader.DownloadProgress += this.OnDownloadProgress;
-                    this.downloader.DownloadComplete += this.OnDownloadComplete;
-                    this.downloader.Download(serverAddress, downloadJob.Download, upgradesFolder);
-                }
                 else
                 {
-                    this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, "SimClient.StartDownload() failed to initiate download. The ManagedProductPluginManager has no server address for the product.");
+                    var serverAddress = this.pluginManager.GetServerAddress(downloadJob.Download.ProductId);
+                    if (serverAddress != null)
+                    {
+                        this.SendInstallStatus(serverAddress, downloadJob.Download.UpgradeId, ClientUpgradeState.Downloading);
+                        var programDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                        var sageAppData = Path.Combine(programDataFolder, SimClient.SimAppDataFolder);
+                        var upgradesFolder = Path.Combine(sageAppData, SimClient.UpgradesFolder);
+                        this.downloader = new Downloader(this.creationContext);
+                        this.downloader.DownloadProgress += this.OnDownloadProgress;
+                        this.downloader.DownloadComplete += this.OnDownloadComplete;
+                        this.downloader.Download(serverAddress, downloadJob.Download, upgradesFolder);
+                    }
+                    else
+                    {
+                        this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, "SimClient.StartDownload() failed to initiate download. The ManagedProductPluginManager has no server address for the product.");
+                    }
                 }
             }
         }
@@ -1618,7 +1619,11 @@ namespace GalsaNia.Client.Core
         private void OnDownloadComplete(object sender, DownloadCompleteEventArgs args)
         {
             bool startNextQueuedDownload = false;
-            this.DisposeDownloader();
+            lock (this.downloadQueue)
+            {
+                this.DisposeDownloader();
+            }
+
             var serverAddress = this.pluginManager.GetServerAddress(args.Product.ProductId);
 
             if (args.Error != null)
