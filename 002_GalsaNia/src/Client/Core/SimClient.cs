@@ -10,6 +10,7 @@ namespace GalsaNia.Client.Core
     using System.Runtime.CompilerServices;
     using System.Security.AccessControl;
     using System.ServiceModel;
+    using System.ServiceModel.Description;
     using System.Text;
     using System.Threading;
     using Microsoft.Win32;
@@ -408,6 +409,11 @@ namespace GalsaNia.Client.Core
                 var hostUri = "net.tcp://localhost:" + port + "/SimClient";
                 this.callbackServiceHost = new ServiceHost(this.serverCallbackService, new Uri(hostUri));
                 this.callbackServiceHost.AddServiceEndpoint(typeof(IServerCallbackService), new NetTcpBinding(SecurityMode.None), "ServerCallbackService");
+
+                // One server session at a time, as the single service instance takes one call at a time. Under Mono this
+                // also keeps a new connection from being dropped while the last session closes, and the first two calls
+                // from racing to open the instance context (one of them is lost).
+                this.callbackServiceHost.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1 });
                 this.callbackServiceHost.Open();
                 result = "Success";
                 success = true;
