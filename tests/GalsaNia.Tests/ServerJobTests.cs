@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Diagnostics;
 using GalsaNia.Shared;
@@ -71,6 +73,26 @@ namespace GalsaNia.Tests
                 using (var server = new ServerRig(8130, 8131))
                 {
                     Assert.True(server.Saw("Ping Running", 15000));
+                }
+            }
+        }
+
+        [Fact]
+        public void CallThatIsNeverAnsweredIsAbortedAndLaterCallsGoOn()
+        {
+            // A server that takes the client's first connection and never answers it, then goes away.
+            var silent = new TcpListener(IPAddress.Loopback, 8132);
+            silent.Start();
+            using (var client = StartClient(null, new Dictionary<string, string> { { "ClientManagementPort", "8132" } }, "alpha"))
+            {
+                Assert.True(ClientHost.WaitFor(silent.Pending));
+                using (silent.AcceptTcpClient())
+                {
+                    silent.Stop();
+                    using (var server = new ServerRig(8132, 8133))
+                    {
+                        Assert.True(server.Saw("Ping Running", 150000));
+                    }
                 }
             }
         }

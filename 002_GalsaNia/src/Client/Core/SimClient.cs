@@ -29,6 +29,10 @@ namespace GalsaNia.Client.Core
         private const int StartupDelay = 1000;
         private const int RetryInterval = 6000;
         private const int MonitorInterval = 6000;
+
+        // A minute: NetTcpBinding's own open and send timeouts, which Mono's net.tcp channel does not apply while it
+        // waits for the server's preamble ack.
+        private const int SendTimeout = 60000;
         private const int DefaultDownloadRetryLimit = 5;
 
         // Five minutes
@@ -66,6 +70,8 @@ namespace GalsaNia.Client.Core
         private Timer startupTimer;
         private Timer retryTimer;
         private Timer monitorTimer;
+        private Timer sendWatchdogTimer;
+        private ChannelFactory<IClientManagerService> watchedProxy;
         private ServerCallbackService serverCallbackService;
         private ServiceHost callbackServiceHost;
         private DesktopNotificationService notificationService;
@@ -173,6 +179,7 @@ namespace GalsaNia.Client.Core
             this.InitializePluginRetryInterval();
 
             this.downloadRetryTimer = new Timer(this.DownloadRetryTimerCallback, null, -1, -1);  // disabled
+            this.sendWatchdogTimer = new Timer(this.SendWatchdogCallback, null, SimClient.SendTimeout, SimClient.SendTimeout);
                        
             if (this.startupTimer != null)
             {
@@ -322,6 +329,11 @@ namespace GalsaNia.Client.Core
                     
                     this.DisposeMonitorTimer();
                     this.DisposeDownloadRetryTimer();
+                    if (this.sendWatchdogTimer != null)
+                    {
+                        this.sendWatchdogTimer.Dispose();
+                    }
+
                     this.DisposeDownloader();
                     this.DisposeInstaller();
                     this.DisposeNotificationService();
@@ -1362,6 +1374,21 @@ namespace GalsaNia.Client.Core
                 this.proxy = null;
                 this.service = null;
             }
+        }
+
+        /// <summary>
+        /// Aborts a send that is still in flight at two ticks in a row, after SendTimeout at least: the Send* methods
+        /// go one at a time, and one that is never answered would hold all the others for good.
+        /// </summary>
+        private void SendWatchdogCallback(object stateInfo)
+        {
+            var inFlight = this.proxy;
+            if (inFlight != null && inFlight == this.watchedProxy)
+            {
+                inFlight.Abort();
+            }
+
+            this.watchedProxy = inFlight;
         }
 
         private void DoDisconnectedFromServer(string ipAddress)
