@@ -7,10 +7,7 @@ using SimServer;
 namespace GalsaNia.Tests
 {
     /// <summary>The SimServer stand-in hosted in the test, with the calls it received.</summary>
-    /// <remarks>
-    /// Mono's net.tcp listener now and then accepts a connection and never sends its preamble ack, more
-    /// often the more connections it has served: each test has a server of its own on ports of its own.
-    /// </remarks>
+    /// <remarks>Each test has a server of its own on ports of its own.</remarks>
     public sealed class ServerRig : IDisposable
     {
         private static int nextPort = 8140;
