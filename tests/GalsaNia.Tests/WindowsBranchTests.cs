@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using GalsaNia.Shared;
 using Xunit;
 
@@ -22,7 +23,8 @@ namespace GalsaNia.Tests
                 client.Start();
                 Assert.True(server.Saw("Ping Starting"));
                 var patch = Path.Combine(client.Work, "alpha-2.0.msp");
-                File.WriteAllText(patch, "State=" + state + "\nVersion=2.0\n");
+                // With its notes the patch installer logs more than a pipe holds.
+                File.WriteAllText(patch, "State=" + state + "\nVersion=2.0\n" + string.Join("\n", Enumerable.Repeat("patch notes", 8000)));
                 var id = server.Server.Upgrade("alpha", "2.0", patch, string.Empty);
                 Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.UpgradeSuccess, 100)));
                 Assert.Contains("InstalledVersion=2.0", File.ReadAllText(state));

@@ -250,6 +250,9 @@ namespace GalsaNia.Client.Core
                     }
                 }
                 while (byteNumber != -1 && !worker.CancellationPending);
+
+                // The loop ends before the end of the stream only when the download is canceled
+                args.Cancel = byteNumber != -1;
             }
             catch (Exception e)
             {
@@ -299,7 +302,7 @@ namespace GalsaNia.Client.Core
                 {
                     exceptionEncountered = args.Error;
                 }
-                else if (args.Result is Exception)
+                else if (!args.Cancelled && args.Result is Exception)
                 {
                     exceptionEncountered = args.Result as Exception;
                 }

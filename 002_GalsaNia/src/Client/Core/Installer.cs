@@ -214,6 +214,8 @@ namespace GalsaNia.Client.Core
                                 this.InstallError(this, new ErrorEventArgs(e));
                             }
                         }
+
+                        args.Cancel = this.cancelPending;
                     }
                     else if (string.Compare(extension, @".msp", true) == 0)
                     {
@@ -238,18 +240,19 @@ namespace GalsaNia.Client.Core
                                                    Arguments =
                                                        string.Format("\"{0}\" {1}", installData.Installer,
                                                                      "client"),
-                                                   UseShellExecute = false, RedirectStandardError = true, RedirectStandardInput = false, RedirectStandardOutput = true
+                                                   UseShellExecute = false, RedirectStandardError = false, RedirectStandardInput = false, RedirectStandardOutput = false
                                                };
-                            var process = Process.Start(psi);
-
-                            // process might possibly be null
-                            process.WaitForExit();
-
-                            if (process.ExitCode == -1 && this.InstallError != null)
+                            using (var process = Process.Start(psi))
                             {
-                                var err = "The install did not complete successfully.";
+                                // process might possibly be null
+                                process.WaitForExit();
 
-                                this.InstallError(this, new ErrorEventArgs(new Exception(err)));
+                                if (process.ExitCode == -1 && this.InstallError != null)
+                                {
+                                    var err = "The install did not complete successfully.";
+
+                                    this.InstallError(this, new ErrorEventArgs(new Exception(err)));
+                                }
                             }
                         }
                         catch (Exception ex)
@@ -263,6 +266,10 @@ namespace GalsaNia.Client.Core
                         {
                             File.Delete(localFilePath);
                         }
+                    }
+                    else if (this.InstallError != null)
+                    {
+                        this.InstallError(this, new ErrorEventArgs(new ArgumentException(@"Installer file is neither an .exe nor an .msp", installData.Installer)));
                     }
                 }
                 else
@@ -309,7 +316,7 @@ namespace GalsaNia.Client.Core
                     Thread.Sleep(SleepInterval);
                 }
 
-                if (this.installProcess.ExitCode < 0)
+                if (!this.cancelPending && this.installProcess.ExitCode < 0)
                 {
                     returnValue = new Exception("A serious runtime error occurred.");
                 }
@@ -351,7 +358,7 @@ namespace GalsaNia.Client.Core
                 {
                     exceptionEncountered = args.Error;
                 }
-                else if (args.Result is Exception)
+                else if (!args.Cancelled && args.Result is Exception)
                 {
                     exceptionEncountered = args.Result as Exception;
                 }
