@@ -166,12 +166,12 @@ namespace GalsaNia.Tests
 
                 id = server.Server.Upgrade("alpha", "4.0", ClientHost.Installer, "/version:4.0", i => i.ImpersonationRequired = true);
                 Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.InstallAbortedInsufficientCredentials, 0)));
-                Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Any(l => l.Contains("insufficient credentials to install: alpha(4.0)"))));
                 Assert.Contains("InstalledVersion=2.5", File.ReadAllText(Path.Combine(client.PluginFolder, "alpha", "product.txt")));
 
                 // The client knows no server for an unknown product: it only logs the refusal.
                 server.Server.Upgrade("nosuchproduct", "2.0", ClientHost.Installer, "/version:2.0");
                 Assert.True(ClientHost.WaitFor(() => client.EventLogLines().Any(l => l.Contains("nosuchproduct - failed to initiate download"))));
+                Assert.DoesNotContain(server.Calls, c => c.StartsWith("InstallStatus " + id + " Downloading"));
             }
         }
 
@@ -180,13 +180,18 @@ namespace GalsaNia.Tests
         {
             var settings = new Dictionary<string, string> { { "LoggingLevel", "4" }, { "ClientDownloadRetryLimit", "1" }, { "ClientDownloadRetryInterval", "500" } };
             using (var server = new ServerRig())
-            using (var client = StartClient(server, settings, "alpha"))
+            using (var client = StartClient(server, settings, "alpha", "beta"))
             {
+                // The failing download waits in the queue behind a long one.
+                var big = Path.Combine(client.Work, "Big.exe");
+                File.WriteAllBytes(big, new byte[16 << 20]);
+                var first = server.Server.Upgrade("beta", "2.0", big, string.Empty);
                 var gone = Path.Combine(client.Work, "Gone.exe");
                 File.Copy(ClientHost.Installer, gone);
                 var id = server.Server.Upgrade("alpha", "2.0", gone, "/version:2.0", i => File.Delete(gone));
                 Assert.True(server.Saw(ServerRig.Status(id, ClientUpgradeState.DownloadErrorRetryLimitReached, 1)));
                 Assert.Contains(ServerRig.Status(id, ClientUpgradeState.DownloadErrorRetry, 0), server.Calls);
+                Assert.Contains(ServerRig.Status(first, ClientUpgradeState.DownloadComplete, 100), server.Calls);
             }
         }
 

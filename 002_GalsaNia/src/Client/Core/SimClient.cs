@@ -329,6 +329,7 @@ namespace GalsaNia.Client.Core
                     
                     this.DisposeMonitorTimer();
                     this.DisposeDownloadRetryTimer();
+                    this.DisposePluginRetryTimer();
                     if (this.sendWatchdogTimer != null)
                     {
                         this.sendWatchdogTimer.Dispose();
@@ -496,6 +497,8 @@ namespace GalsaNia.Client.Core
                 {
                     this.SendInstallStatus(serverAddress, e.Product.UpgradeId, ClientUpgradeState.InstallAbortedInsufficientCredentials);
                 }
+
+                return;
             }
 
             var commandLineArgs = this.pluginManager.GetCommandLineArgs(e.Product.ProductId);
@@ -516,8 +519,7 @@ namespace GalsaNia.Client.Core
                 var message = "SimClient.OnUpgradeRequiredReceived - upgrade required for "
                     + e.Product.ProductId + ". Download started.";
                 this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
-                this.currentDownloadJob = new DownloadJob(e.Product);
-                this.StartDownload(this.currentDownloadJob);
+                this.StartDownload(new DownloadJob(e.Product));
             }
             else
             {
@@ -1396,9 +1398,19 @@ namespace GalsaNia.Client.Core
             var message = "SimClient.DoDisconnectedFromServer - disconnected from: " + ipAddress;
             this.SendStatusToHost(LoggingLevel.VerboseTracing, message);
 
-            this.pingList.Add(ipAddress);
+            lock (this.pingList)
+            {
+                this.pingList.Add(ipAddress);
+            }
+
             this.DisposeMonitorTimer();
-            this.CreateRetryTimer(SimClient.StartupDelay);
+            lock (this.retryTimerLock)
+            {
+                if (this.retryTimer == null)
+                {
+                    this.CreateRetryTimer(SimClient.StartupDelay);
+                }
+            }
         }
 
         private void CreateRetryTimer(int firstDelay)
@@ -1477,12 +1489,13 @@ namespace GalsaNia.Client.Core
         {
             try
             {
+                this.DisposeMonitorTimer();
                 this.monitorTimer = new Timer(this.MonitorTimerCallback, null, 0, SimClient.MonitorInterval);
             }
             catch (Exception e)
             {
                 Trace.WriteLine("SimClient.CreateMonitorTimer failed: " + e.Message);
-                this.retryTimer = null;
+                this.monitorTimer = null;
             }
         }
 
@@ -1619,6 +1632,7 @@ namespace GalsaNia.Client.Core
                     var serverAddress = this.pluginManager.GetServerAddress(downloadJob.Download.ProductId);
                     if (serverAddress != null)
                     {
+                        this.currentDownloadJob = downloadJob;
                         this.SendInstallStatus(serverAddress, downloadJob.Download.UpgradeId, ClientUpgradeState.Downloading);
                         var programDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                         var sageAppData = Path.Combine(programDataFolder, SimClient.SimAppDataFolder);
