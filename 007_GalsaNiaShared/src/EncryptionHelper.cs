@@ -37,7 +37,7 @@ namespace GalsaNia.Shared
 
             try
             {
-                byte[] sourceBytes = new ASCIIEncoding().GetBytes(unencryptedSourceString);
+                byte[] sourceBytes = new UTF8Encoding().GetBytes(unencryptedSourceString);
 
                 RijndaelManaged rijAlg = new RijndaelManaged();
 
@@ -116,7 +116,7 @@ namespace GalsaNia.Shared
 
                 int len = csDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
 
-                return new ASCIIEncoding().GetString(fromEncrypt, 0, len);
+                return new UTF8Encoding().GetString(fromEncrypt, 0, len);
             }
             catch (Exception ex)
             {

@@ -21,7 +21,7 @@ namespace GalsaNia.Shared
 
         public SendEmailHelper(EmailAlertAccountSettings settings)
         {
-            creationContext = SynchronizationContext.Current;
+            creationContext = SynchronizationContext.Current ?? new SynchronizationContext();
             smtpHost = settings.SmtpHost;
             port = settings.Port;
             useDefaultCredentials = settings.UseDefaultNetworkCredentials;
@@ -103,6 +103,7 @@ namespace GalsaNia.Shared
 
         private void Client_SendCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((SmtpClient)sender).Dispose();
             if (SendComplete != null && creationContext != null)
             {
                 creationContext.Post(ee => SendComplete(this, e), null);
@@ -111,8 +112,8 @@ namespace GalsaNia.Shared
 
         private bool SetupIsValid()
         {
-            return (!String.IsNullOrEmpty(smtpHost) && useDefaultCredentials) ||
-                (!String.IsNullOrEmpty(userName) && !String.IsNullOrEmpty(password));
+            return !String.IsNullOrEmpty(smtpHost) && (useDefaultCredentials ||
+                (!String.IsNullOrEmpty(userName) && !String.IsNullOrEmpty(password)));
         }
     }
 }

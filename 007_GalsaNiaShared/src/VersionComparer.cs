@@ -83,7 +83,7 @@ namespace GalsaNia.Shared
                 if (result == 0)
                 {
                     // the versions matched throughout.  See if the upgrade has an extended version.
-                    if (current.Length < upgrade.Length)
+                    if (currentParts.Length < upgradeParts.Length)
                     {
                         result = 1; // upgrade is greater than current, assuming no tests match early
                     }

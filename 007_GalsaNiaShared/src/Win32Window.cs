@@ -10,7 +10,10 @@ namespace GalsaNia.Shared
 
         public Win32Window()
         {
-            handle = Process.GetCurrentProcess().MainWindowHandle;
+            using (var process = Process.GetCurrentProcess())
+            {
+                handle = process.MainWindowHandle;
+            }
         }
         public Win32Window(IntPtr handle)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
@@ -45,6 +46,7 @@ namespace GalsaNia.Tests
             var secret = EncryptionHelper.EncryptString("p@ss word");
             Assert.NotEqual("p@ss word", secret);
             Assert.Equal("p@ss word", EncryptionHelper.DecryptString(secret));
+            Assert.Equal("pässwörd", EncryptionHelper.DecryptString(EncryptionHelper.EncryptString("pässwörd")));
             Assert.Equal(string.Empty, EncryptionHelper.DecryptString("not base64 !!"));
         }
 
@@ -132,8 +134,15 @@ namespace GalsaNia.Tests
             };
             string result;
             var mail = new MailMessage("sim@example.test", "admin@example.test", "Upgrade", "Accounts 2.1 installed");
-            Assert.True(new SendEmailHelper(settings).SendEmail(mail, out result), result);
+            var sent = new TaskCompletionSource<AsyncCompletedEventArgs>();
+
+            // Made where a service makes it: on a thread with no synchronization context.
+            var helper = await Task.Run(() => new SendEmailHelper(settings));
+            helper.SendComplete += (s, e) => sent.TrySetResult(e);
+            Assert.True(helper.SendEmail(mail, out result), result);
             Assert.Same(received, await Task.WhenAny(received, Task.Delay(20000)));
+            Assert.Same(sent.Task, await Task.WhenAny(sent.Task, Task.Delay(20000)));
+            Assert.Null(sent.Task.Result.Error);
             var conversation = await received;
             Assert.Contains("RCPT TO:<admin@example.test>", conversation);
             Assert.Contains("Accounts 2.1 installed", conversation);

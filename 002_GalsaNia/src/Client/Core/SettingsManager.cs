@@ -76,6 +76,7 @@ namespace GalsaNia.Client.Core
                     catch (Exception ex)
                     {
                         Trace.WriteLine("GalsaNia.Client SettingsManager constructor failed to initialize: " + ex.Message);
+                        this.settings = new XDocument(new XElement("Settings"));
                     }
                 }
                 else
@@ -119,14 +120,13 @@ namespace GalsaNia.Client.Core
                 try
                 {
                     this.settings.Save(this.fileName);
+                    this.dirty = false;
                 }
                 catch (Exception ex)
                 {
                     Trace.WriteLine("GalsaNia.Client SettingsManager.Save() failed: " + ex.Message);
                 }
             }
-
-            this.dirty = false;
         }
 
         /// <summary>
