@@ -7,7 +7,7 @@ namespace GalsaNia.Shared.Authentication
         public AuthenticationException()
         {}
 
-        public AuthenticationException(Exception ex)
+        public AuthenticationException(Exception ex) : base(ex.Message, ex)
         { }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
 namespace GalsaNia.Shared.Authentication 
@@ -11,10 +12,13 @@ namespace GalsaNia.Shared.Authentication
     {
         private const bool EnableAuthentication = true;
 
+        [DllImport("mscoree.dll", CharSet = CharSet.Unicode)]
+        private static extern bool StrongNameSignatureVerificationEx(string wszFilePath, bool fForceVerification, ref bool pfWasVerified);
+
         /// <summary>
         /// Authenticates the signed assembly.
         /// check if public token value of assembly in file directory and current executing
-        /// dll are same or not.
+        /// dll are same or not, and that the file's strong-name signature holds.
         /// </summary>
         /// <param name="path">Assembly file path</param>
         public static bool AuthenticateSignedAssembly(string path)
@@ -32,7 +36,8 @@ namespace GalsaNia.Shared.Authentication
 
                     if (InputFileToken != null && thisFileToken != null)
                     {
-                        result = InputFileToken == thisFileToken;
+                        var verified = false;
+                        result = InputFileToken == thisFileToken && StrongNameSignatureVerificationEx(path, true, ref verified) && verified;
                     }
                 }
              }

@@ -115,6 +115,15 @@ namespace GalsaNia.Tests
         {
             Assert.True(AuthenticationHelper.AuthenticateSignedAssembly(typeof(Upgrade).Assembly.Location));
             Assert.False(AuthenticationHelper.AuthenticateSignedAssembly(typeof(Uri).Assembly.Location));
+
+            // A changed string in a signed assembly keeps its key token but breaks its signature.
+            var bytes = File.ReadAllBytes(typeof(Upgrade).Assembly.Location);
+            var at = Encoding.ASCII.GetString(bytes).IndexOf("E\0n\0c\0r\0y\0p\0t\0i\0o\0n\0H\0e\0l\0p\0e\0r\0.", StringComparison.Ordinal);
+            bytes[at] = (byte)'e';
+            var tampered = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dll");
+            File.WriteAllBytes(tampered, bytes);
+            Assert.False(AuthenticationHelper.AuthenticateSignedAssembly(tampered));
+
             var text = Path.GetTempFileName();
             File.WriteAllText(text, "not an assembly");
             Assert.Throws<AuthenticationException>(() => AuthenticationHelper.AuthenticateSignedAssembly(text));
