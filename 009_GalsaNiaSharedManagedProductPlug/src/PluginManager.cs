@@ -46,9 +46,12 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
         {
             string serverAddress = null;
 
-            if (managedProducts.ContainsKey(productName))
+            lock (managedProducts)
             {
-                serverAddress = managedProducts[productName].ManagedProductInfo.ServerAddress;
+                if (managedProducts.ContainsKey(productName))
+                {
+                    serverAddress = managedProducts[productName].ManagedProductInfo.ServerAddress;
+                }
             }
 
             return serverAddress;
@@ -58,9 +61,12 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
         {
             string commandLineArgs = null;
 
-            if (managedProducts.ContainsKey(productName))
+            lock (managedProducts)
             {
-                commandLineArgs = managedProducts[productName].ManagedProductInfo.CommandLineArgs;
+                if (managedProducts.ContainsKey(productName))
+                {
+                    commandLineArgs = managedProducts[productName].ManagedProductInfo.CommandLineArgs;
+                }
             }
 
             return commandLineArgs;
@@ -212,7 +218,13 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
         {
             get
             {
-                foreach (var kvp in managedProducts.Values)
+                List<PluginInfo> plugins;
+                lock (managedProducts)
+                {
+                    plugins = new List<PluginInfo>(managedProducts.Values);
+                }
+
+                foreach (var kvp in plugins)
                 {
                     yield return kvp.ManagedProductInfo;
                 }
@@ -221,7 +233,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
 
         public IEnumerable<string> Servers
         {
-            get { return servers; }
+            get { lock (managedProducts) { return servers.ToArray(); } }
         }
 
         public void Dispose()
@@ -236,7 +248,9 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
 
             if (startupTimer == null)
             {
-                startupTimer = new Timer(StartupTimerCallback, pluginFolder, StartupDelay, Timeout.Infinite);
+                // Started once assigned: with no delay the callback, which clears the field, may run before the assignment
+                startupTimer = new Timer(StartupTimerCallback, pluginFolder, Timeout.Infinite, Timeout.Infinite);
+                startupTimer.Change(StartupDelay, Timeout.Infinite);
                 refreshing = true;
             }
             return refreshing;
@@ -246,9 +260,12 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
         public ManagedProductInfo GetManagedProduct(string productName)
         {
             ManagedProductInfo mpi = null;
-            if (managedProducts.ContainsKey(productName))
+            lock (managedProducts)
             {
-                mpi = managedProducts[productName].ManagedProductInfo;
+                if (managedProducts.ContainsKey(productName))
+                {
+                    mpi = managedProducts[productName].ManagedProductInfo;
+                }
             }
 
             return mpi;
@@ -346,13 +363,16 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
 
         private void RemovePluginFromManagedProducts(string key)
         {
-            if (!string.IsNullOrEmpty(key) && managedProducts.ContainsKey(key))
+            lock (managedProducts)
             {
-                managedProducts.Remove(key);
-                if (ProductRemoved != null)
+                if (!string.IsNullOrEmpty(key) && managedProducts.ContainsKey(key))
                 {
-                    System.Diagnostics.Trace.WriteLine(key + " Plugin removed.");
-                    ProductRemoved(this, new ManagedProductInfoEventArgs { ManagedProductInfo = new ManagedProductInfo(null) { ProductId = key } });
+                    managedProducts.Remove(key);
+                    if (ProductRemoved != null)
+                    {
+                        System.Diagnostics.Trace.WriteLine(key + " Plugin removed.");
+                        ProductRemoved(this, new ManagedProductInfoEventArgs { ManagedProductInfo = new ManagedProductInfo(null) { ProductId = key } });
+                    }
                 }
             }
         }
@@ -360,12 +380,15 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
         private string FindManagedProduct(string folder)
         {
             string key = string.Empty;
-            foreach (PluginInfo pi in managedProducts.Values)
+            lock (managedProducts)
             {
-                if (string.Equals(folder, pi.FileInfo.DirectoryName))
+                foreach (PluginInfo pi in managedProducts.Values)
                 {
-                    key = pi.ManagedProductInfo.ProductId;
-                    break;
+                    if (string.Equals(folder, pi.FileInfo.DirectoryName))
+                    {
+                        key = pi.ManagedProductInfo.ProductId;
+                        break;
+                    }
                 }
             }
             return key;
@@ -375,17 +398,24 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
         {
             System.Diagnostics.Trace.WriteLine("PM.UpdateManagedProducts");
             inventoryInProcess = true;
-            if (!string.IsNullOrEmpty(pluginFolder))
+            try
             {
-                string[] folders = Directory.GetDirectories(pluginFolder);
-                foreach (var folder in folders)
+                if (!string.IsNullOrEmpty(pluginFolder))
                 {
-                    string[] pluginNames = Directory.GetFiles(folder, "*.dll");
-                    foreach (string pluginName in pluginNames)
+                    string[] folders = Directory.GetDirectories(pluginFolder);
+                    foreach (var folder in folders)
                     {
-                        UpdatePluginInfoCache(pluginName);
+                        string[] pluginNames = Directory.GetFiles(folder, "*.dll");
+                        foreach (string pluginName in pluginNames)
+                        {
+                            UpdatePluginInfoCache(pluginName);
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.WriteLine("PluginManager.UpdateManagedProducts() failed: " + ex.Message);
             }
 
             if (RefreshInventoryComplete != null)
@@ -401,23 +431,26 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
         {
             bool succceeded = false;
             // retrieve associated file info and return as plugin file
-            if (managedProducts.ContainsKey(productName))
+            lock (managedProducts)
             {
-                var pluginFolder = managedProducts[productName].FileInfo.DirectoryName;
-                var pluginName = managedProducts[productName].FileInfo.Name;
-                if (pluginFolder != null && pluginName != null)
+                if (managedProducts.ContainsKey(productName))
                 {
-                    pluginFile = Path.Combine(pluginFolder, pluginName);
-                    succceeded = true;
+                    var pluginFolder = managedProducts[productName].FileInfo.DirectoryName;
+                    var pluginName = managedProducts[productName].FileInfo.Name;
+                    if (pluginFolder != null && pluginName != null)
+                    {
+                        pluginFile = Path.Combine(pluginFolder, pluginName);
+                        succceeded = true;
+                    }
+                    else
+                    {
+                        pluginFile = null;
+                    }
                 }
                 else
                 {
                     pluginFile = null;
                 }
-            }
-            else
-            {
-                pluginFile = null;
             }
             return succceeded;
         }
@@ -475,22 +508,25 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
                     if (mpi != null)
                     {
                         bool updated;
-                        if (managedProducts.ContainsKey(mpi.ProductId))
+                        lock (managedProducts)
                         {
-                            updated = !managedProducts[mpi.ProductId].ManagedProductInfo.Equals(mpi);
-                            managedProducts[mpi.ProductId].FileInfo = pluginFile;
-                            managedProducts[mpi.ProductId].ManagedProductInfo = mpi;
-                        }
-                        else
-                        {
-                            managedProducts.Add(mpi.ProductId.ToLower(),
-                                                new PluginInfo {FileInfo = pluginFile, ManagedProductInfo = mpi});
-                            updated = true;
-                        }
+                            if (managedProducts.ContainsKey(mpi.ProductId))
+                            {
+                                updated = !managedProducts[mpi.ProductId].ManagedProductInfo.Equals(mpi);
+                                managedProducts[mpi.ProductId].FileInfo = pluginFile;
+                                managedProducts[mpi.ProductId].ManagedProductInfo = mpi;
+                            }
+                            else
+                            {
+                                managedProducts.Add(mpi.ProductId.ToLower(),
+                                                    new PluginInfo {FileInfo = pluginFile, ManagedProductInfo = mpi});
+                                updated = true;
+                            }
 
-                        if (!servers.Contains(mpi.ServerAddress))
-                        {
-                            servers.Add(mpi.ServerAddress);
+                            if (!servers.Contains(mpi.ServerAddress))
+                            {
+                                servers.Add(mpi.ServerAddress);
+                            }
                         }
 
                         if (!inventoryInProcess)

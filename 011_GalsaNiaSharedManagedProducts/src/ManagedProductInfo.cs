@@ -126,10 +126,10 @@ namespace GalsaNia.Shared.ManagedProducts
                     this.IsInstalled == compare.IsInstalled &&
                     string.Equals(this.ProductId, compare.ProductId) &&
                     string.Equals(this.InstalledVersion, compare.InstalledVersion) &&
-                    this.Executables.Length == compare.Executables.Length &&
+                    this.Executables.Distinct().Count() == compare.Executables.Distinct().Count() &&
                     string.Equals(this.SupportedVersion, compare.SupportedVersion) &&
                     string.Equals(this.ServerAddress, compare.ServerAddress);
-                if (result && this.Executables.Length == compare.Executables.Length)
+                if (result)
                 {
                     for (int i = 0; i < this.Executables.Length; i++)
                     {
@@ -162,7 +162,8 @@ namespace GalsaNia.Shared.ManagedProducts
         /// </returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Equal instances hash alike: all that are not installed are equal, installed ones share their ProductId
+            return this.IsInstalled && this.ProductId != null ? this.ProductId.GetHashCode() : 0;
         }
 
         /// <summary>

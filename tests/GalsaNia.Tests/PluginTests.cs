@@ -1,4 +1,6 @@
 using System.IO;
+using System.Threading;
+using GalsaNia.Shared.ManagedProductPluginManager;
 using GalsaNia.Shared.ManagedProductPluginWrapper;
 using Xunit;
 
@@ -19,6 +21,19 @@ namespace GalsaNia.Tests
                 Assert.Equal("3.0", wrapper.SupportedVersion);
                 Assert.Equal("3.0", wrapper.ProductInfo.SupportedVersion);
                 Assert.Contains("SupportedVersion=3.0", File.ReadAllText(state));
+            }
+        }
+
+        [Fact]
+        public void InventoryOfAPluginFolderThatCannotBeMadeStillCompletes()
+        {
+            using (var manager = new PluginManager(Path.GetTempFileName()))
+            using (var done = new ManualResetEventSlim())
+            {
+                manager.RefreshInventoryComplete += (s, e) => done.Set();
+                Assert.True(manager.RefreshInventory());
+                Assert.True(done.Wait(20000));
+                Assert.Empty(manager.ManagedProducts);
             }
         }
     }
