@@ -76,6 +76,12 @@ namespace GalsaNia.DesktopNotification.ClientLibrary
                         findServiceTimer = null;
                     }
 
+                    if( notifyServiceProxy != null )
+                    {
+                        notifyServiceProxy.Abort();
+                        notifyServiceProxy = null;
+                    }
+
                     if( notifyIcon != null )
                     {
                         notifyIcon.Visible = false;
@@ -114,7 +120,7 @@ namespace GalsaNia.DesktopNotification.ClientLibrary
             if( findServiceTimer != null )
             {
                 findServiceTimer.Change( Timeout.Infinite, Timeout.Infinite );
-                if( ( notifyServiceProxy = ConnectToNotifyService( callbackHandler ) ) != null )
+                if( notifyServiceProxy != null || ( notifyServiceProxy = ConnectToNotifyService( callbackHandler ) ) != null )
                 {
                     Trace.WriteLine( "NotificationClient.FindServiceTimerCallback() - connected to DesktopNotificationService." );
                     findServiceTimer.Dispose();
@@ -160,6 +166,10 @@ namespace GalsaNia.DesktopNotification.ClientLibrary
                     if( proxy.State == CommunicationState.Opened )
                     {
                         proxy.Close();
+                    }
+                    else
+                    {
+                        proxy.Abort();
                     }
                     proxy = null;
                 }
