@@ -34,7 +34,8 @@ namespace GalsaNia.Shared
                 string[] upgradeParts = upgrade.Split(separators);
 
                 // go through and interpret the version
-                for (int i = 0; i < currentParts.Length; i++)
+                int i;
+                for (i = 0; i < currentParts.Length; i++)
                 {
                     if (upgradeParts.Length > i)
                     {
@@ -80,7 +81,7 @@ namespace GalsaNia.Shared
                     }
                 }
 
-                if (result == 0)
+                if (result == 0 && i == currentParts.Length)
                 {
                     // the versions matched throughout.  See if the upgrade has an extended version.
                     if (currentParts.Length < upgradeParts.Length)
