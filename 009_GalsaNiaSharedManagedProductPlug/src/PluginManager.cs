@@ -276,7 +276,13 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
         {
             ManagedProductInfo mpi = null;
             string pluginFile;
-            if (managedProducts.ContainsKey(productName) && ConvertProductNameToPlugin(productName, out pluginFile))
+            bool known;
+            lock (managedProducts)
+            {
+                known = managedProducts.ContainsKey(productName);
+            }
+
+            if (known && ConvertProductNameToPlugin(productName, out pluginFile))
             {
                 if (File.Exists(pluginFile))
                 {
@@ -351,8 +357,13 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
                     break;
                 case WatcherChangeTypes.Changed:
                     key = FindManagedProduct(args.FullPath);
+                    bool known;
+                    lock (managedProducts)
+                    {
+                        known = !string.IsNullOrEmpty(key) && managedProducts.ContainsKey(key);
+                    }
 
-                    if (!string.IsNullOrEmpty(key) && managedProducts.ContainsKey(key))
+                    if (known)
                     {
                         RefreshProductInfo(key);
                     }
