@@ -12,7 +12,7 @@ namespace GalsaNia.Tests
     public class CancelTests
     {
         [Fact]
-        public void CanceledDownloadIsReportedCanceled()
+        public async Task CanceledDownloadIsReportedCanceled()
         {
             // This program's config names no StreamingDownloadPort: the Downloader calls the default one, 8111.
             using (var server = new ServerRig(8110, 8111))
@@ -25,14 +25,14 @@ namespace GalsaNia.Tests
                 downloader.DownloadComplete += (s, e) => done.TrySetResult(e);
                 Assert.True(downloader.Download("127.0.0.1", info, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))));
                 downloader.Cancel();
-                Assert.True(done.Task.Wait(60000));
-                Assert.True(done.Task.Result.Canceled);
-                Assert.Null(done.Task.Result.Error);
+                Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(60000)));
+                Assert.True((await done.Task).Canceled);
+                Assert.Null((await done.Task).Error);
             }
         }
 
         [Fact]
-        public void CanceledInstallIsReportedCanceled()
+        public async Task CanceledInstallIsReportedCanceled()
         {
             var done = new TaskCompletionSource<InstallCompleteEventArgs>();
             var installer = new Installer();
@@ -40,9 +40,9 @@ namespace GalsaNia.Tests
             string result;
             Assert.True(installer.InstallUpgrade(new ClientDownloadInfo { ProductId = "alpha" }, ClientHost.Installer, out result), result);
             installer.Cancel();
-            Assert.True(done.Task.Wait(60000));
-            Assert.True(done.Task.Result.Canceled);
-            Assert.Null(done.Task.Result.Error);
+            Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(60000)));
+            Assert.True((await done.Task).Canceled);
+            Assert.Null((await done.Task).Error);
         }
     }
 }

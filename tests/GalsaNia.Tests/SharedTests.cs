@@ -151,7 +151,7 @@ namespace GalsaNia.Tests
             Assert.True(helper.SendEmail(mail, out result), result);
             Assert.Same(received, await Task.WhenAny(received, Task.Delay(20000)));
             Assert.Same(sent.Task, await Task.WhenAny(sent.Task, Task.Delay(20000)));
-            Assert.Null(sent.Task.Result.Error);
+            Assert.Null((await sent.Task).Error);
             var conversation = await received;
             Assert.Contains("RCPT TO:<admin@example.test>", conversation);
             Assert.Contains("Accounts 2.1 installed", conversation);
