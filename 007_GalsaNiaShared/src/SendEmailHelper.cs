@@ -77,6 +77,7 @@ namespace GalsaNia.Shared
                 } 
                 catch (SmtpException ex)
                 {
+                    client.Dispose();
                     var text = ex.Message;
                     result = text;
                     if (SendError != null && creationContext != null)
@@ -86,6 +87,7 @@ namespace GalsaNia.Shared
                 }
                 catch (Exception ex)
                 {
+                    client.Dispose();
                     var text = "SimServer.SendEmailHelper.SendEmail() failed: " + ex.Message;
                     result = text;
                     if (SendError != null && creationContext != null)
@@ -96,6 +98,7 @@ namespace GalsaNia.Shared
             }
             else
             {
+                client.Dispose();
                 result = "SimServer SendEmailHelper.SendEmail() did not send email: no credentials.";
             }
             return bSuccess;
