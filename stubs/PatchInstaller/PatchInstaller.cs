@@ -14,12 +14,13 @@ namespace PatchInstaller
         {
             try
             {
-                foreach (var line in File.ReadAllLines(args[0]))
+                var patchLines = File.ReadAllLines(args[0]);
+                foreach (var line in patchLines)
                 {
                     Console.WriteLine("PatchInstaller: " + line);
                 }
 
-                var patch = File.ReadAllLines(args[0]).Where(l => l.Contains("=")).ToDictionary(l => l.Substring(0, l.IndexOf('=')), l => l.Substring(l.IndexOf('=') + 1));
+                var patch = patchLines.Where(l => l.Contains("=")).ToDictionary(l => l.Substring(0, l.IndexOf('=')), l => l.Substring(l.IndexOf('=') + 1));
                 var lines = File.ReadAllLines(patch["State"]).Where(l => !l.StartsWith("InstalledVersion=")).ToList();
                 lines.Add("InstalledVersion=" + patch["Version"]);
                 File.WriteAllLines(patch["State"], lines);
