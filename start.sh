@@ -4,7 +4,7 @@
 set -euo pipefail
 top=$(cd "$(dirname "$0")" && pwd)
 work=$(mkdir -p "${1:-$top/run}" && cd "${1:-$top/run}" && pwd)
-bin="$top/004_GalsaNia/bin/Debug/net48"
+bin="$top/GalsaNia.Client.WindowsService/bin/Debug/net48"
 # The host's registry (stand-in for Windows with .NET 3.5) and event log live in the work folder.
 export MONO_REGISTRY_PATH="$work/registry" MONO_EVENTLOG_TYPE="local:$work/eventlog"
 key="$MONO_REGISTRY_PATH/LocalMachine/software/microsoft/net framework setup/ndp/v3.5"
