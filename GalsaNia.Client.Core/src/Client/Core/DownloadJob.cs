@@ -3,7 +3,7 @@ namespace GalsaNia.Client.Core
     using GalsaNia.Shared;
 
     /// <summary>
-    ///. a download job for the downloader queue
+    /// a download job for the downloader queue
     /// </summary>
     public class DownloadJob
     {
@@ -18,9 +18,7 @@ namespace GalsaNia.Client.Core
         /// <summary>
         /// Initializes a new instance of the <see cref="DownloadJob"/> class.
         /// </summary>
-        /// <param name="downloadInfo">.
-        /// Info
-        /// </param>
+        /// <param name="downloadInfo">The download's info.</param>
         public DownloadJob(ClientDownloadInfo downloadInfo)
         {
             this.Download = downloadInfo;

@@ -52,7 +52,7 @@ namespace GalsaNia.Client.Core
         private bool disposingNow;
 
         /// <summary>
-        /// used to suppress progress events while the download worka is being disposed.
+        /// used to suppress progress events while the download worker is being disposed.
         /// </summary>
         private bool disposingDownloadWorkerNow;
 

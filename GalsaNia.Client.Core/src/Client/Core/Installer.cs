@@ -12,12 +12,10 @@ namespace GalsaNia.Client.Core
     using GalsaNia.Shared;
     using GalsaNia.Shared.Authentication;
 
-    using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-
     #endregion
 
     /// <summary>
-    /// wraps data members so we aan pass them to worker thread.
+    /// wraps data members so we can pass them to worker thread.
     /// </summary>
     internal class InstallData
     {
@@ -226,7 +224,7 @@ namespace GalsaNia.Client.Core
 
                         var patchInstallerExe = Path.Combine(sageInstallFolder, @"SYSAREN", @"SIM", @"Sage.SYSAREN.Sim.PatchInstaller.exe");
 
-                        // Use a local file because we'll run hold the file handle and prevent Patch.exe installer from updating the file
+                        // Use a local file because we'll hold the file handle and prevent Patch.exe installer from updating the file
                         var localFilePath =
                             Path.Combine(Path.GetTempPath(), Path.GetFileName(patchInstallerExe));
 
@@ -249,9 +247,7 @@ namespace GalsaNia.Client.Core
 
                                 if (process.ExitCode == -1 && this.InstallError != null)
                                 {
-                                    var err = "The install did not complete successfully.";
-
-                                    this.InstallError(this, new ErrorEventArgs(new Exception(err)));
+                                    this.InstallError(this, new ErrorEventArgs(new Exception("The install did not complete successfully.")));
                                 }
                             }
                         }

@@ -48,8 +48,8 @@ namespace GalsaNia.Client.Core
             if (!string.IsNullOrEmpty(fileName))
             {
                 // Create folder if it doesn't exist
-                string sdir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string dir = Path.Combine(sdir, path);
+                string commonDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                string dir = Path.Combine(commonDataFolder, path);
                 if (!Directory.Exists(dir))
                 {
                     try

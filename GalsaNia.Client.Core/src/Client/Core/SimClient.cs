@@ -17,11 +17,11 @@ namespace GalsaNia.Client.Core
     using GalsaNia.Client.ServerCallbackService;
     using GalsaNia.ClientShared;
     using GalsaNia.DesktopNotification.Service;
+    using GalsaNia.LinkedSource;
     using GalsaNia.Shared;
     using GalsaNia.Shared.Authentication;
     using GalsaNia.Shared.ManagedProductPluginManager;
     using GalsaNia.Shared.ManagedProducts;
-    using IServerCallbackService = GalsaNia.ClientShared.IServerCallbackService;
     using ToolTipIcon = System.Windows.Forms.ToolTipIcon;
 
     public class SimClient : IDisposable
@@ -76,8 +76,8 @@ namespace GalsaNia.Client.Core
         private ServiceHost callbackServiceHost;
         private DesktopNotificationService notificationService;
         private ServiceHost notificationServiceHost;
-        private CheckUpgradeAvailableService _checkUpgradeAvailableService;
-        private ServiceHost _upgradeAvailableServiceHost;
+        private CheckUpgradeAvailableService checkUpgradeAvailableService;
+        private ServiceHost checkUpgradeAvailableServiceHost;
         private PluginManager pluginManager;
         private readonly SettingsManager settings;
         private Installer installer;
@@ -90,7 +90,7 @@ namespace GalsaNia.Client.Core
         private string clientManagementPort;
         private DownloadJob currentDownloadJob;
         private Timer pluginRetryTimer;
-        private bool _bStartupComplete;
+        private bool startupComplete;
 
         public SimClient()
         {
@@ -122,7 +122,7 @@ namespace GalsaNia.Client.Core
 
                 try
                 {
-                    RegistryKey establishedSftwareKey = Registry.LocalMachine.OpenSubKey(
+                    RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(
                          "SOFTWARE",
                          RegistryKeyPermissionCheck.ReadWriteSubTree,
                          RegistryRights.SetValue |
@@ -130,23 +130,23 @@ namespace GalsaNia.Client.Core
                          RegistryRights.EnumerateSubKeys |
                          RegistryRights.ReadPermissions);
 
-                    if (establishedSftwareKey != null)
+                    if (softwareKey != null)
                     {
-                        RegistryKey k = establishedSftwareKey.OpenSubKey(Constants.ManagedProductsPluginFolderRegistryKey, true) ??
-                                establishedSftwareKey.CreateSubKey(Constants.ManagedProductsPluginFolderRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                        RegistryKey pluginFolderKey = softwareKey.OpenSubKey(Constants.ManagedProductsPluginFolderRegistryKey, true) ??
+                                softwareKey.CreateSubKey(Constants.ManagedProductsPluginFolderRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
 
-                        if (k != null)
+                        if (pluginFolderKey != null)
                         {
-                            string regVal = (string)k.GetValue(Constants.ManagedProductsPluginFolderValueName);
-                            if (regVal == null || !string.Equals(regVal, sageProgramFolder))
+                            string registeredFolder = (string)pluginFolderKey.GetValue(Constants.ManagedProductsPluginFolderValueName);
+                            if (registeredFolder == null || !string.Equals(registeredFolder, sageProgramFolder))
                             {
-                                k.SetValue(Constants.ManagedProductsPluginFolderValueName, sageProgramFolder);
+                                pluginFolderKey.SetValue(Constants.ManagedProductsPluginFolderValueName, sageProgramFolder);
                             }
 
-                            k.Close();
+                            pluginFolderKey.Close();
                         }
 
-                        establishedSftwareKey.Close();
+                        softwareKey.Close();
                     }
                 }
                 catch (Exception e)
@@ -178,7 +178,7 @@ namespace GalsaNia.Client.Core
             this.InitializeClientManagementPort();
             this.InitializePluginRetryInterval();
 
-            this.downloadRetryTimer = new Timer(this.DownloadRetryTimerCallback, null, -1, -1);  // disabled
+            this.downloadRetryTimer = new Timer(this.DownloadRetryTimerCallback, null, Timeout.Infinite, Timeout.Infinite);  // disabled
             this.sendWatchdogTimer = new Timer(this.SendWatchdogCallback, null, SimClient.SendTimeout, SimClient.SendTimeout);
                        
             if (this.startupTimer != null)
@@ -195,7 +195,7 @@ namespace GalsaNia.Client.Core
             }
 
             this.disposed = false;
-            this.startupTimer = new Timer(this.StartupTimerCallback, null, SimClient.StartupDelay, -1);
+            this.startupTimer = new Timer(this.StartupTimerCallback, null, SimClient.StartupDelay, Timeout.Infinite);
         }
 
         public void Stop()
@@ -220,7 +220,7 @@ namespace GalsaNia.Client.Core
 
         private void StartupTimerCallback(object stateInfo)
         {
-            this.startupTimer.Change(-1, -1); // cancel
+            this.startupTimer.Change(Timeout.Infinite, Timeout.Infinite); // cancel
             this.disposingNow = false;
 
             if (!NetFrameworkVersionChecker.IsNet35Installed)
@@ -290,7 +290,7 @@ namespace GalsaNia.Client.Core
                         this.DisposeNotificationService();
                     }
 
-                    if (this._checkUpgradeAvailableService != null)
+                    if (this.checkUpgradeAvailableService != null)
                     {
                         this.DisposeCheckUpgradeAvailableService();
                     }
@@ -406,14 +406,14 @@ namespace GalsaNia.Client.Core
                     port = ConfigurationManager.AppSettings["ServerCallbackPort"];
                     if (string.IsNullOrEmpty(port))
                     {
-                        port = Convert.ToString(8112);
+                        port = Convert.ToString(ServiceConstants.DefaultServerCallbackPort);
                         string e = "SimClient.CreateServerCallbackService: no ServerCallbackPort from config file. Defaulting to: " + port;
                         this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, e);
                     }
                 }
                 catch (Exception)
                 {
-                    port = Convert.ToString(8112);
+                    port = Convert.ToString(ServiceConstants.DefaultServerCallbackPort);
                     string e = "SimClient.CreateServerCallbackService: no ServerCallbackPort from config file. Defaulting to: " + port;
                     this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, e);
                 }
@@ -487,7 +487,7 @@ namespace GalsaNia.Client.Core
                 return;
             }
 
-            if (!this.HaveCredentailsToInstall(e.Product))
+            if (!this.HaveCredentialsToInstall(e.Product))
             {
                 var error = "SimClient.OnUpgradeRequiredReceived for "
                     + e.Product.ProductId + " - failed to initiate download. The upgrading product does not match a known product.";
@@ -688,12 +688,12 @@ namespace GalsaNia.Client.Core
 
             try
             {
-                this._checkUpgradeAvailableService = new CheckUpgradeAvailableService();
-                this._checkUpgradeAvailableService.RefreshProductInventory += this.OnRefreshRequestReceived;
+                this.checkUpgradeAvailableService = new CheckUpgradeAvailableService();
+                this.checkUpgradeAvailableService.RefreshProductInventory += this.OnRefreshRequestReceived;
 
-                this._upgradeAvailableServiceHost = new ServiceHost(this._checkUpgradeAvailableService);
-                this._upgradeAvailableServiceHost.AddServiceEndpoint(typeof(ICheckUpgradeAvailable), new NetNamedPipeBinding(), new Uri("net.pipe://localhost/SimCheckUpgrade"));
-                this._upgradeAvailableServiceHost.Open();
+                this.checkUpgradeAvailableServiceHost = new ServiceHost(this.checkUpgradeAvailableService);
+                this.checkUpgradeAvailableServiceHost.AddServiceEndpoint(typeof(ICheckUpgradeAvailable), new NetNamedPipeBinding(), new Uri("net.pipe://localhost/SimCheckUpgrade"));
+                this.checkUpgradeAvailableServiceHost.Open();
 
                 result = "Success";
                 success = true;
@@ -702,8 +702,8 @@ namespace GalsaNia.Client.Core
             {
                 result = e.Message;
                 Trace.WriteLine("SimClient.CreateCheckUpgradeAvailableService() failed: " + e.Message);
-                this._checkUpgradeAvailableService = null;
-                this._upgradeAvailableServiceHost = null;
+                this.checkUpgradeAvailableService = null;
+                this.checkUpgradeAvailableServiceHost = null;
             }
 
             return success;
@@ -711,11 +711,11 @@ namespace GalsaNia.Client.Core
 
         private void DisposeCheckUpgradeAvailableService()
         {
-            if (this._upgradeAvailableServiceHost != null)
+            if (this.checkUpgradeAvailableServiceHost != null)
             {
                 try
                 {
-                    this._upgradeAvailableServiceHost.Close();
+                    this.checkUpgradeAvailableServiceHost.Close();
                     Trace.WriteLine("SimClient - ClientRequestUpgradeCheckService closed.");
                 }
                 catch (Exception e)
@@ -724,11 +724,11 @@ namespace GalsaNia.Client.Core
                 }
                 finally
                 {
-                    this._upgradeAvailableServiceHost = null;
+                    this.checkUpgradeAvailableServiceHost = null;
                 }
             }
 
-            this._checkUpgradeAvailableService = null;
+            this.checkUpgradeAvailableService = null;
         }
 
         private bool CreateNotificationService(out string result)
@@ -849,12 +849,12 @@ namespace GalsaNia.Client.Core
         {
             if (this.pluginRetryTimer != null)
             {
-                this.pluginRetryTimer.Change(-1, -1);
+                this.pluginRetryTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
 
-            if (!this._bStartupComplete && this.StartupComplete != null && this.creationContext != null)
+            if (!this.startupComplete && this.StartupComplete != null && this.creationContext != null)
             {
-                this._bStartupComplete = true;
+                this.startupComplete = true;
                 this.creationContext.Send((object e) => { this.StartupComplete(this, new StartupCompleteEventArgs { ManagedProductsCount = this.pluginManager.ManagedProducts.Count() }); }, null);
             }
 
@@ -870,7 +870,7 @@ namespace GalsaNia.Client.Core
                 this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, "SimClient.OnRefreshInventoryComplete: no plugins found.");
             }
 
-            var dict = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+            var pingedServers = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
             
             foreach (ManagedProductInfo managedProduct in this.pluginManager.ManagedProducts)
             {
@@ -885,10 +885,10 @@ namespace GalsaNia.Client.Core
                 if (managedProduct.IsInstalled)
                 {
                     if (!string.IsNullOrEmpty(managedProduct.ServerAddress) &&
-                        !dict.Keys.Contains(managedProduct.ServerAddress))
+                        !pingedServers.Keys.Contains(managedProduct.ServerAddress))
                     {
                         this.SendPing(managedProduct.ServerAddress);
-                        dict.Add(managedProduct.ServerAddress, string.Empty);
+                        pingedServers.Add(managedProduct.ServerAddress, string.Empty);
                     }
                 }
                 else if (!string.IsNullOrEmpty(managedProduct.ProductId))
@@ -1446,7 +1446,7 @@ namespace GalsaNia.Client.Core
 
             if (this.retryTimer != null)
             {
-                this.retryTimer.Change(-1, -1);
+                this.retryTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
 
             string address = null;
@@ -1518,7 +1518,7 @@ namespace GalsaNia.Client.Core
 
             if (this.monitorTimer != null)
             {
-                this.monitorTimer.Change(-1, -1);  // cancel
+                this.monitorTimer.Change(Timeout.Infinite, Timeout.Infinite);  // cancel
 
                 if (this.monitoredProducts.Count == 0)
                 {
@@ -1591,8 +1591,7 @@ namespace GalsaNia.Client.Core
                     continue;
                 }
 
-                string e = executable;
-                var runningProcesses = allProcesses.Where(process => string.Equals(process.ProcessName, e)).Select(process => process.ProcessName);
+                var runningProcesses = allProcesses.Where(process => string.Equals(process.ProcessName, executable)).Select(process => process.ProcessName);
 
                 if (runningProcesses.Count() > 0)
                 {
@@ -1716,7 +1715,7 @@ namespace GalsaNia.Client.Core
                     this.SendInstallStatus(serverAddress, args.Product.UpgradeId, ClientUpgradeState.DownloadComplete, 100);
                 }
 
-                if (this.HaveCredentailsToInstall(args.Product))
+                if (this.HaveCredentialsToInstall(args.Product))
                 {
                     this.Install(args.Product, args.InstallerFile);
                     startNextQueuedDownload = true; // cascade - i.e. start the next download
@@ -1762,7 +1761,7 @@ namespace GalsaNia.Client.Core
 
         private void DownloadRetryTimerCallback(object args)
         {
-            this.downloadRetryTimer.Change(-1, -1);
+            this.downloadRetryTimer.Change(Timeout.Infinite, Timeout.Infinite);
             if (this.currentDownloadJob != null)
             {
                 this.StartDownload(this.currentDownloadJob);
@@ -1788,7 +1787,7 @@ namespace GalsaNia.Client.Core
 
         private void PluginRetryTimerCallback(object timerCallbackState)
         {
-            this.pluginRetryTimer.Change(-1, -1);
+            this.pluginRetryTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
             var uninstalled = new List<string>();
 
@@ -1854,7 +1853,7 @@ namespace GalsaNia.Client.Core
             }
         }
 
-        private bool HaveCredentailsToInstall(ClientDownloadInfo downloadInfo)
+        private bool HaveCredentialsToInstall(ClientDownloadInfo downloadInfo)
         {
             var canInstall = true;
 
@@ -2109,7 +2108,7 @@ namespace GalsaNia.Client.Core
 
             if (this.InstallationComplete != null && this.creationContext != null)
             {
-                this.creationContext.Send((object bi) => { this.InstallationComplete(this, e); }, null);
+                this.creationContext.Send((object state) => { this.InstallationComplete(this, e); }, null);
             }
 
             lock (this.installQueue)
@@ -2203,14 +2202,14 @@ namespace GalsaNia.Client.Core
                 this.clientManagementPort = ConfigurationManager.AppSettings["ClientManagementPort"];
                 if (string.IsNullOrEmpty(this.clientManagementPort))
                 {
-                    this.clientManagementPort = Convert.ToString(8110);
+                    this.clientManagementPort = Convert.ToString(ServiceConstants.DefaultClientManagementPort);
                     var error = "SimClient.Start: no ClientManagementPort setting from config file. Defaulting to: " + this.clientManagementPort;
                     this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, error);
                 }
             }
             catch (Exception)
             {
-                this.clientManagementPort = Convert.ToString(8110);
+                this.clientManagementPort = Convert.ToString(ServiceConstants.DefaultClientManagementPort);
                 var error = "SimClient.Start: no ClientManagementPort setting from config file. Defaulting to: " + this.clientManagementPort;
                 this.SendStatusToHost(LoggingLevel.ErrorsAndWarnings, error);
             }
