@@ -115,15 +115,15 @@ namespace GalsaNia.Client.ServerCallbackService
     static string GetIpAddressFromOperationContext()
     {
       var operationContext = OperationContext.Current;
-      var prop = operationContext.IncomingMessageProperties;
-      if (!prop.ContainsKey(RemoteEndpointMessageProperty.Name))
+      var properties = operationContext.IncomingMessageProperties;
+      if (!properties.ContainsKey(RemoteEndpointMessageProperty.Name))
       {
         // The host's net.tcp sets no remote endpoint property: take the peer from the channel's remote address.
         return operationContext.Channel.RemoteAddress.Uri.Host;
       }
 
       var endpointProperty =
-          (RemoteEndpointMessageProperty)prop[RemoteEndpointMessageProperty.Name];
+          (RemoteEndpointMessageProperty)properties[RemoteEndpointMessageProperty.Name];
 
       if (endpointProperty.Address != "::1")
       {

@@ -30,14 +30,14 @@ namespace GalsaNia.Shared.Authentication
                 var assemblyName = AssemblyName.GetAssemblyName(path);
                 if (assemblyName != null)
                 {
-                    string InputFileToken = Convert.ToBase64String(assemblyName.GetPublicKeyToken());
+                    string inputFileToken = Convert.ToBase64String(assemblyName.GetPublicKeyToken());
                     var thisAssemblyName = Assembly.GetExecutingAssembly().GetName();
                     string thisFileToken = Convert.ToBase64String(thisAssemblyName.GetPublicKeyToken());
 
-                    if (InputFileToken != null && thisFileToken != null)
+                    if (inputFileToken != null && thisFileToken != null)
                     {
                         var verified = false;
-                        result = InputFileToken == thisFileToken && StrongNameSignatureVerificationEx(path, true, ref verified) && verified;
+                        result = inputFileToken == thisFileToken && StrongNameSignatureVerificationEx(path, true, ref verified) && verified;
                     }
                 }
              }
@@ -45,10 +45,10 @@ namespace GalsaNia.Shared.Authentication
              {
                     try
                     {
-                        X509Certificate cert1 = X509Certificate.CreateFromSignedFile(path);
-                        if (!string.IsNullOrEmpty(cert1.Issuer))
+                        X509Certificate certificate = X509Certificate.CreateFromSignedFile(path);
+                        if (!string.IsNullOrEmpty(certificate.Issuer))
                         {
-                            var subject = cert1.Subject;
+                            var subject = certificate.Subject;
                             if (subject != null && subject.Contains("Sage"))
                             {
                                 result = true;

@@ -224,9 +224,9 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
                     plugins = new List<PluginInfo>(managedProducts.Values);
                 }
 
-                foreach (var kvp in plugins)
+                foreach (var plugin in plugins)
                 {
-                    yield return kvp.ManagedProductInfo;
+                    yield return plugin.ManagedProductInfo;
                 }
             }
         }
@@ -256,7 +256,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
             return refreshing;
         }
 
-        [SuppressMessage("Microsoft.Globalization", "CA1304:SpecifyCultureInfo", MessageId = "System.String.ToLower"), SuppressMessage("Microsoft.Globalization", "CA1304:SpecifyCultureInfo", MessageId = "System.String.ToLower")]
+        [SuppressMessage("Microsoft.Globalization", "CA1304:SpecifyCultureInfo", MessageId = "System.String.ToLower")]
         public ManagedProductInfo GetManagedProduct(string productName)
         {
             ManagedProductInfo mpi = null;
@@ -271,7 +271,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
             return mpi;
         }
 
-        [SuppressMessage("Microsoft.Globalization", "CA1304:SpecifyCultureInfo", MessageId = "System.String.ToLower"), SuppressMessage("Microsoft.Globalization", "CA1304:SpecifyCultureInfo", MessageId = "System.String.ToLower")]
+        [SuppressMessage("Microsoft.Globalization", "CA1304:SpecifyCultureInfo", MessageId = "System.String.ToLower")]
         public ManagedProductInfo RefreshProductInfo(string productName)
         {
             ManagedProductInfo mpi = null;
@@ -346,7 +346,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
             return initialized;
         }
 
-        [SuppressMessage("Microsoft.Globalization", "CA1304:SpecifyCultureInfo", MessageId = "System.String.ToLower"), SuppressMessage("Microsoft.Globalization", "CA1304:SpecifyCultureInfo", MessageId = "System.String.ToLower")]
+        [SuppressMessage("Microsoft.Globalization", "CA1304:SpecifyCultureInfo", MessageId = "System.String.ToLower")]
         private void PluginChanged(object sender, FileSystemEventArgs args)
         {
             switch (args.ChangeType)
@@ -393,11 +393,11 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
             string key = string.Empty;
             lock (managedProducts)
             {
-                foreach (PluginInfo pi in managedProducts.Values)
+                foreach (PluginInfo plugin in managedProducts.Values)
                 {
-                    if (string.Equals(folder, pi.FileInfo.DirectoryName))
+                    if (string.Equals(folder, plugin.FileInfo.DirectoryName))
                     {
-                        key = pi.ManagedProductInfo.ProductId;
+                        key = plugin.ManagedProductInfo.ProductId;
                         break;
                     }
                 }
@@ -440,7 +440,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
 
         private bool ConvertProductNameToPlugin(string productName, out string pluginFile)
         {
-            bool succceeded = false;
+            bool succeeded = false;
             // retrieve associated file info and return as plugin file
             lock (managedProducts)
             {
@@ -451,7 +451,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
                     if (pluginFolder != null && pluginName != null)
                     {
                         pluginFile = Path.Combine(pluginFolder, pluginName);
-                        succceeded = true;
+                        succeeded = true;
                     }
                     else
                     {
@@ -463,7 +463,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
                     pluginFile = null;
                 }
             }
-            return succceeded;
+            return succeeded;
         }
 
         private ManagedProductInfo UpdatePluginInfoCache(string file)

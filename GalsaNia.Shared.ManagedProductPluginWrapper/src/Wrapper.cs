@@ -49,7 +49,7 @@ namespace GalsaNia.Shared.ManagedProductPluginWrapper
         /// <returns>The result of loading the library and instantiating the plugin type.</returns>
         public LoadPluginResult LoadPlugin(string file, out string description)
         {
-            LoadPluginResult success = LoadPluginResult.Unknown;
+            LoadPluginResult result = LoadPluginResult.Unknown;
             if (AuthenticationHelper.AuthenticateSignedAssembly(file))
             {
                 try
@@ -63,32 +63,32 @@ namespace GalsaNia.Shared.ManagedProductPluginWrapper
                     foreach (Type type in types)
                     {
                         // Create an instance of the object.
-                        object obj = Activator.CreateInstance(type);
+                        object instance = Activator.CreateInstance(type);
 
                         // Create our IProduct object from the plugin
-                        product = new ManagedProduct(obj, type);
-                        product.ProductName = (string)type.GetMethod("get_ProductName").Invoke(obj, null);
-                        product.IsInstalled = (bool)type.GetMethod("get_IsInstalled").Invoke(obj, null);
+                        product = new ManagedProduct(instance, type);
+                        product.ProductName = (string)type.GetMethod("get_ProductName").Invoke(instance, null);
+                        product.IsInstalled = (bool)type.GetMethod("get_IsInstalled").Invoke(instance, null);
                         if (product.IsInstalled)
                         {
-                            product.InstalledVersion = (string)type.GetMethod("get_InstalledVersion").Invoke(obj, null);
-                            product.Executables = (string[])type.GetMethod("get_Executables").Invoke(obj, null);
-                            product.supportedVersion = (string)type.GetMethod("get_SupportedVersion").Invoke(obj, null);
-                            product.ServerAddress = (string)type.GetMethod("get_ServerAddress").Invoke(obj, null);
-                            product.CommandLineArgs = (string)type.GetMethod("get_CommandLineArgs").Invoke(obj, null);
+                            product.InstalledVersion = (string)type.GetMethod("get_InstalledVersion").Invoke(instance, null);
+                            product.Executables = (string[])type.GetMethod("get_Executables").Invoke(instance, null);
+                            product.supportedVersion = (string)type.GetMethod("get_SupportedVersion").Invoke(instance, null);
+                            product.ServerAddress = (string)type.GetMethod("get_ServerAddress").Invoke(instance, null);
+                            product.CommandLineArgs = (string)type.GetMethod("get_CommandLineArgs").Invoke(instance, null);
                         }
                         plugin = product;
-                        success = LoadPluginResult.Success;
+                        result = LoadPluginResult.Success;
                         break;
                     }
 
-                    if (success == LoadPluginResult.Success)
+                    if (result == LoadPluginResult.Success)
                     {
                         description = file + " loaded successfully as a plugin.";
                     }
                     else
                     {
-                        success = LoadPluginResult.NotAPlugin;
+                        result = LoadPluginResult.NotAPlugin;
                         description = file + " is not a plugin.";
                     }
                 }
@@ -102,24 +102,24 @@ namespace GalsaNia.Shared.ManagedProductPluginWrapper
                             sb.Append(e.LoaderExceptions[i].Message + (e.LoaderExceptions.Count() > 1 && i < e.LoaderExceptions.Count() - 1 ? ", " : ""));
                         }
                     }
-                    success = LoadPluginResult.FailedActivation;
+                    result = LoadPluginResult.FailedActivation;
                     description =
                         file + " failed to load as a plugin, missing dependency: " +
                          sb.ToString();
                 }
                 catch(Exception e)
                 {
-                    success = LoadPluginResult.FailedActivation;
+                    result = LoadPluginResult.FailedActivation;
                     description = file + " failed to load as a plugin: " + e.ToString();
                 }
             }
             else
             {
-                success = LoadPluginResult.FailedAuthentication;
+                result = LoadPluginResult.FailedAuthentication;
                 description = file + " failed authentication";
                 Trace.WriteLine("Wrapper.LoadPlugin() failed to load the requested plugin - it failed authentication.");
             }
-            return success;
+            return result;
         }
 
         /// <summary>

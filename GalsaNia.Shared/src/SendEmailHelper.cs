@@ -46,7 +46,7 @@ namespace GalsaNia.Shared
                 return false;
             }
 
-            var bSuccess = false;
+            var success = false;
             var client = new SmtpClient(smtpHost);
             if (port != 0)
             {
@@ -73,7 +73,7 @@ namespace GalsaNia.Shared
                     client.SendCompleted += Client_SendCompleted;
                     client.SendAsync(message, null);
                     result = "Success";
-                    bSuccess = true;
+                    success = true;
                 } 
                 catch (SmtpException ex)
                 {
@@ -101,7 +101,7 @@ namespace GalsaNia.Shared
                 client.Dispose();
                 result = "SimServer SendEmailHelper.SendEmail() did not send email: no credentials.";
             }
-            return bSuccess;
+            return success;
         }
 
         private void Client_SendCompleted(object sender, AsyncCompletedEventArgs e)

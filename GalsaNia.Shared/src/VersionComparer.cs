@@ -104,12 +104,12 @@ namespace GalsaNia.Shared
             var separators = new[] { ' ', ',', '.', ':' };
             string[] parts = version.Split(separators);
 
-            foreach (var i in parts)
+            foreach (var part in parts)
             {
-                int num;
-                if (Int32.TryParse(i, out num))
+                int number;
+                if (Int32.TryParse(part, out number))
                 {
-                    if (num == 0) continue;
+                    if (number == 0) continue;
                     return false;
                 }
                 return false;
