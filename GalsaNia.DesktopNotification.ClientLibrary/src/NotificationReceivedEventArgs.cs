@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace GalsaNia.DesktopNotification.ClientLibrary
 {
     /// <summary>
-    /// Notification inforamtion to display on desktop.
+    /// Notification information to display on desktop.
     /// </summary>
     public class NotificationReceivedEventArgs : EventArgs
     {

@@ -100,7 +100,7 @@ namespace GalsaNia.Shared
         /// <summary>
         /// Strings the short representation of this object.
         /// </summary>
-        /// <returns>Returns a string with the ProductId followed by the product verison in parenthesis.</returns>
+        /// <returns>Returns a string with the ProductId followed by the product version in parentheses.</returns>
         public string ToShortString()
         {
             return this.ProductId + "(" + this.ProductVersion + ")";

@@ -215,7 +215,7 @@ namespace GalsaNia.Client.Core
                 stream = streamingDownload.Download(data.UpgradeId);
                 destination = new FileStream(data.Destination, FileMode.Create, FileAccess.Write);
 
-                int byteNumber;
+                int nextByte;
 
                 // Initialize progress tracking items
                 var progress = 0;
@@ -224,12 +224,12 @@ namespace GalsaNia.Client.Core
 
                 do
                 {
-                    byteNumber = stream.ReadByte();
+                    nextByte = stream.ReadByte();
 
                     // Don't write the end-of-stream marker to the file
-                    if (byteNumber != -1)
+                    if (nextByte != -1)
                     {
-                        destination.WriteByte((byte)byteNumber);
+                        destination.WriteByte((byte)nextByte);
                     }
 
                     // Update the progress meter
@@ -249,10 +249,10 @@ namespace GalsaNia.Client.Core
                         worker.ReportProgress(percentComplete);
                     }
                 }
-                while (byteNumber != -1 && !worker.CancellationPending);
+                while (nextByte != -1 && !worker.CancellationPending);
 
                 // The loop ends before the end of the stream only when the download is canceled
-                args.Cancel = byteNumber != -1;
+                args.Cancel = nextByte != -1;
             }
             catch (Exception e)
             {

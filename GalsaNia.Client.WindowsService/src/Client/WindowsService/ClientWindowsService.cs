@@ -76,7 +76,7 @@ namespace GalsaNia.Client.WindowsService
                 }
                 catch (Exception exception)
                 {
-                    System.Diagnostics.Trace.WriteLine("ClientWindowsService.OnStop() failed: " + exception.Message);
+                    Trace.WriteLine("ClientWindowsService.OnStop() failed: " + exception.Message);
                 }
 
                 this.simClient = null;
