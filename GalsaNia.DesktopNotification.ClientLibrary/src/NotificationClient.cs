@@ -167,7 +167,7 @@ namespace GalsaNia.DesktopNotification.ClientLibrary
                     {
                         proxy.Close();
                     }
-                    else
+                    else if( proxy.State != CommunicationState.Created )
                     {
                         proxy.Abort();
                     }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
@@ -118,6 +120,20 @@ namespace GalsaNia.Tests
             service.NotifySubscribers("Message", "second");
             Assert.True(ClientHost.WaitFor(() => other.Count == 2, 20000));
             Assert.Equal(0, gone.Count);
+        }
+
+        /// <summary>The tray example, with its own config's named pipe and no service it can reach, keeps looking for it.</summary>
+        [Fact]
+        public void TrayExampleWithNoServiceToReachKeepsRunning()
+        {
+            var exe = Path.Combine(ClientHost.Root, "examples", "TrayHost", "bin", "Debug", "net48", "TrayHost.exe");
+            using (var tray = Process.Start(new ProcessStartInfo("xvfb-run", "-a mono \"" + exe + "\"") { UseShellExecute = false }))
+            {
+                var exited = tray.WaitForExit(8000);
+                Process.Start("pkill", "-TERM -P " + tray.Id + " -f TrayHost.exe").WaitForExit();
+                tray.WaitForExit(10000);
+                Assert.False(exited);
+            }
         }
     }
 }
