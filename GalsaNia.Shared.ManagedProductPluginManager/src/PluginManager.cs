@@ -276,13 +276,7 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
         {
             ManagedProductInfo mpi = null;
             string pluginFile;
-            bool known;
-            lock (managedProducts)
-            {
-                known = managedProducts.ContainsKey(productName);
-            }
-
-            if (known && ConvertProductNameToPlugin(productName, out pluginFile))
+            if (ConvertProductNameToPlugin(productName, out pluginFile))
             {
                 if (File.Exists(pluginFile))
                 {
@@ -357,13 +351,9 @@ namespace GalsaNia.Shared.ManagedProductPluginManager
                     break;
                 case WatcherChangeTypes.Changed:
                     key = FindManagedProduct(args.FullPath);
-                    bool known;
-                    lock (managedProducts)
-                    {
-                        known = !string.IsNullOrEmpty(key) && managedProducts.ContainsKey(key);
-                    }
 
-                    if (known)
+                    // RefreshProductInfo looks the key up itself
+                    if (!string.IsNullOrEmpty(key))
                     {
                         RefreshProductInfo(key);
                     }
